@@ -1,0 +1,4 @@
+public interface IAutoInclude
+{
+	void Resolve(List<string> includes);
+}

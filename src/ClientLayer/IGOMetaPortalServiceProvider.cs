@@ -1,0 +1,6 @@
+namespace QuaraDor.Practices.LayerSupportClasses.ClientLayer;
+
+public interface IGOMetaPortalServiceProvider
+{
+	IServiceProvider Current { get; }
+}

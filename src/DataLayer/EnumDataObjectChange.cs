@@ -1,0 +1,8 @@
+namespace QuaraDor.Practices.LayerSupportClasses.DataLayer;
+
+public enum EnumDataObjectChange
+{
+	Create,
+	Update,
+	Delete
+}

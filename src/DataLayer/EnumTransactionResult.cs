@@ -1,0 +1,8 @@
+namespace QuaraDor.Practices.LayerSupportClasses.DataLayer;
+
+public enum EnumTransactionResult
+{
+	Commit,
+	Rollback,
+	Abort
+}

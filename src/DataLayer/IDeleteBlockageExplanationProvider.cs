@@ -1,0 +1,6 @@
+namespace QuaraDor.Practices.LayerSupportClasses.DataLayer;
+
+public interface IDeleteBlockageExplanationProvider
+{
+	Task<string> ExplainAsync(DeleteBlockage blockage);
+}

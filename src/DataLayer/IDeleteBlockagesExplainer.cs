@@ -1,0 +1,6 @@
+namespace QuaraDor.Practices.LayerSupportClasses.DataLayer;
+
+public interface IDeleteBlockagesExplainer
+{
+	Task<string> ExplainAsync(DeleteStack deleteStack, IEnumerable<DeleteBlockage> allBlockages);
+}

@@ -1,0 +1,203 @@
+using QuaraDor.Core.DataLayer;
+using QuaraDor.Practices.ExceptionHandling;
+using QuaraDor.Practices.ORMSupportClasses;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
+{
+    public class DeleteResolver : IDataProviderDeleteStrategy
+    {
+        private IHttpContextAccessor _httpContextAccessor;
+        private ITransactionProvider _transactionProvider;
+        private IEntityDataProvider _entityDataProvider;
+
+        public DeleteResolver(IHttpContextAccessor httpContextAccessor, ITransactionProvider transactionProvider, IEntityDataProvider entityDataProvider)
+        {
+            _httpContextAccessor = httpContextAccessor;
+            _transactionProvider = transactionProvider;
+            _entityDataProvider = entityDataProvider;
+        }
+
+        public IDataProviderTransaction Transaction { get; private set; }
+
+        public DeleteStack DeleteStack
+        {
+            get 
+            {
+                if (this.Transaction.Parameters == null) return null;
+                var deleteHandler = this.Transaction.Parameters.ContainsKey("DeleteHandler.DeleteStack") ? 
+                    this.Transaction.Parameters["DeleteHandler.DeleteStack"] as DeleteStack : null;
+
+                if (deleteHandler == null)
+                {
+                    deleteHandler = _httpContextAccessor.HttpContext.RequestServices.GetService<DeleteStack>();
+                    this.Transaction.Parameters.Add("DeleteHandler.DeleteStack", deleteHandler);
+                }
+                
+                return deleteHandler;
+            }
+        }
+
+        private void InitDeleteStack(IDataObject obj)
+        { 
+            if (this.Transaction.Parameters == null) return;
+
+            if (this.Transaction.Parameters.ContainsKey("DeleteHandler.DeleteStack"))
+                this.Transaction.Parameters.Remove("DeleteHandler.DeleteStack");
+
+            this.DeleteStack.RootObject = obj;
+        }
+
+        public DeletePhase Phase
+        {
+            get
+            {
+                return this.DeleteStack.Phase;
+            }
+        }
+
+        public bool IsDeleteInProgress 
+        { 
+            get 
+            {
+                return 
+                    this.Transaction.Parameters != null &&
+                    this.Transaction.Parameters.ContainsKey("DeleteHandler.DeleteStack") &&
+                    !(this.Transaction.Parameters["DeleteHandler.DeleteStack"] as DeleteStack).Phase.Equals(DeletePhase.Complete); 
+            } 
+        }
+
+        public IDataObject RootObject 
+        { 
+            get 
+            {
+                return this.DeleteStack.RootObject;
+            } 
+        }
+
+        /// <summary>
+        /// Implicit when this.IsDryRequest, or actual, when this.DeleteStack.Phase == DeletePhase.Resolving
+        /// </summary>
+        public bool IsDry
+        {
+            get
+            {
+                return 
+                    IsDryRequest ||  
+                    this.Phase.Equals(DeletePhase.Resolving);
+            }
+        }
+
+        private bool IsDryRequest
+        {
+            get
+            {
+                return
+                    this.Transaction != null &&
+                    this.Transaction.Parameters.ContainsKey("DeleteHandler.DryDelete") &&
+                    (bool)this.Transaction.Parameters["DeleteHandler.DryDelete"];
+            }
+        }
+        
+        public void Init(Dictionary<string, object> parameters)
+        {
+            this.Transaction = _transactionProvider.GetTransaction(parameters);
+        }
+
+        public async Task DeleteAsync(IDataObject obj, DataProviderDeleteSettings settings, Dictionary<string, object> parameters)
+        {
+            bool canCommit = !Transaction.IsTransactionInProgress;
+            if (!parameters.ContainsKey("TransactionCommitLockedOut"))
+                parameters.Add("TransactionCommitLockedOut", true);
+            await this.Transaction.JoinAsync(parameters, "DeleteResolver.Delete");
+            
+            InitDeleteStack(obj);
+
+            try
+            {
+                await this.TraverseAsync(obj, settings);
+
+                Transaction.Parameters.Remove("TransactionCommitLockedOut");
+
+                if (canCommit)
+                {
+                    await Transaction.CommitAsync();
+                }
+            }
+            catch
+            {
+                await Transaction.AbortAsync();
+                throw;
+            }
+
+            await Transaction.LeaveAsync();
+        }
+
+        private async Task TraverseAsync(IDataObject rootObject, DataProviderDeleteSettings settings)
+        {
+            while (!this.DeleteStack.IsResolved(rootObject))
+            {
+                this.DeleteStack.Trace("-------------------------------------------------------------------------------------------------------------------");
+                this.DeleteStack.Trace("-- Delete Traversal (single pass strategy) begins...");
+                this.DeleteStack.Trace("-------------------------------------------------------------------------------------------------------------------");
+                
+                this.DeleteStack.BeginTraversal(rootObject);
+
+                await DeleteAsync(rootObject, settings);
+
+                this.DeleteStack.CascadeResolveAll();
+                this.DeleteStack.UnblockResolvedBlockages();
+
+                if (this.DeleteStack.BlockersDuringCurrentTraversal.Any())
+                {
+                    await this.DeleteStack.ThrowDeleteBlockedAsync();
+                }
+            }
+
+            this.DeleteStack.Trace("-------------------------------------------------------------------------------------------------------------------");
+            this.DeleteStack.Trace("-- Delete Resolution succeeded");
+            this.DeleteStack.Trace("-------------------------------------------------------------------------------------------------------------------");
+
+            if (!IsDryRequest)
+            {
+                this.DeleteStack.Phase = DeletePhase.Deleting;
+
+                foreach (var obj in this.DeleteStack.Resolved)
+                {
+                    try
+                    {
+                        await this.DeleteAsync(obj, settings);
+                    }
+                    catch(ResourceNotFoundException)
+                    {
+                    }
+                    catch
+                    {
+                        Transaction.Parameters.Remove("TransactionCommitLockedOut");
+                        throw;
+                    }
+                }
+            }
+
+            this.DeleteStack.Phase = DeletePhase.Complete;
+            this.DeleteStack.Trace("-------------------------------------------------------------------------------------------------------------------");
+            this.DeleteStack.Trace("-- Delete Complete");
+            this.DeleteStack.Trace("-------------------------------------------------------------------------------------------------------------------");
+        }
+
+        private async Task DeleteAsync(IDataObject obj, DataProviderDeleteSettings settings)
+        {
+            dynamic dataProvider = _entityDataProvider.GetDataProviderForEntity(obj) as IDataProvider2;
+
+            if (dataProvider != null)
+            {
+                await dataProvider.DeleteAsync(obj, settings);
+            }
+        }
+    }
+}

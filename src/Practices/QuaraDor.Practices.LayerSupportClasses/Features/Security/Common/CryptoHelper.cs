@@ -1,0 +1,67 @@
+using Newtonsoft.Json;
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.Common
+{
+    public class CryptoHelper: ICryptoHelper
+    {
+        private readonly byte[] _encryptionKey;
+
+        public CryptoHelper()
+        {
+            _encryptionKey = new byte[32]; // AES-256 key size
+            RandomNumberGenerator.Fill(_encryptionKey);
+        }
+
+        public string EncryptObject<T>(T obj)
+        {
+            var jsonString = JsonConvert.SerializeObject(obj);
+            return EncryptString(jsonString);
+        }
+
+        public T DecryptObject<T>(string encryptedString)
+        {
+            var jsonString = DecryptString(encryptedString);
+            return JsonConvert.DeserializeObject<T>(jsonString);
+        }
+
+        private string EncryptString(string plainText)
+        {
+            using var aesAlg = Aes.Create();
+            aesAlg.Key = _encryptionKey;
+            aesAlg.GenerateIV();
+            var plainBytes = Encoding.UTF8.GetBytes(plainText);
+
+            using var encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV);
+            var encryptedBytes = encryptor.TransformFinalBlock(plainBytes, 0, plainBytes.Length);
+
+            var result = new byte[aesAlg.IV.Length + encryptedBytes.Length];
+            Buffer.BlockCopy(aesAlg.IV, 0, result, 0, aesAlg.IV.Length);
+            Buffer.BlockCopy(encryptedBytes, 0, result, aesAlg.IV.Length, encryptedBytes.Length);
+
+            return Convert.ToBase64String(result);
+        }
+
+        private string DecryptString(string encryptedText)
+        {
+            using var aesAlg = Aes.Create();
+            aesAlg.Key = _encryptionKey;
+            var fullCipher = Convert.FromBase64String(encryptedText);
+
+            var iv = new byte[aesAlg.BlockSize / 8];
+            var cipher = new byte[fullCipher.Length - iv.Length];
+
+            Buffer.BlockCopy(fullCipher, 0, iv, 0, iv.Length);
+            Buffer.BlockCopy(fullCipher, iv.Length, cipher, 0, cipher.Length);
+
+            aesAlg.IV = iv;
+
+            using var decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
+            var decryptedBytes = decryptor.TransformFinalBlock(cipher, 0, cipher.Length);
+
+            return Encoding.UTF8.GetString(decryptedBytes);
+        }
+    }
+}
