@@ -29,7 +29,6 @@ public class DocumentProcessor : IDocumentProcessor
 			{
 				SearchAndReplace(doc, documentParameters);
 
-				doc.Close();
 			}
 		}
 

@@ -1,4 +1,3 @@
-using QuaraDor.Core.DataLayer;
 using QuaraDor.Practices.ExceptionHandling;
 using QuaraDor.Practices.ORMSupportClasses;
 using Microsoft.AspNetCore.Http;

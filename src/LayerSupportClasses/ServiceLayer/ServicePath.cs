@@ -1,5 +1,4 @@
 using QuaraDor.Practices.LayerSupportClasses.Features.Threading;
-using QuaraDor.Practices.LayerSupportClasses.Http;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.Extensions.DependencyInjection;

@@ -124,8 +124,8 @@ public class ApiFilterArgumentBuilder : IApiFilterArgumentBuilder
                         {
                             if (argument.Value == null)
                             {
-                                var nullableType = typeof(NullableType<>).MakeGenericType(Nullable.GetUnderlyingType(type));
-                                deserializedArguments[i] = Activator.CreateInstance(nullableType, new object[] { null });
+                                var nullableType = Nullable.GetUnderlyingType(type) is Type valueType ? typeof(NullableType<>).MakeGenericType(valueType) : null;
+                                deserializedArguments[i] = nullableType == null ? null : Activator.CreateInstance(nullableType, new object[] { null });
                             }
                             else
                             {

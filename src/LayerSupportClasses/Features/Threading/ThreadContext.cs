@@ -1,4 +1,3 @@
-using QuaraDor.Practices.LayerSupportClasses.Features.DataProperties;
 using QuaraDor.Practices.LayerSupportClasses.Features.Security.Common;
 using Microsoft.AspNetCore.Http;
 

@@ -16,6 +16,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
 {
+    using NHibernate = global::NHibernate;
     /// <summary>
     /// NHibernate interceptor for SQL statement logging with configurable verbosity and comprehensive debugging support.
     /// Provides detailed insight into NHibernate operations, SQL generation, and transaction lifecycle with external configuration support.

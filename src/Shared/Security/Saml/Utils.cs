@@ -9,7 +9,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 using AuthLib.Security.Saml20;
-using QuaraDor.Security.SAML20.WebSSO;
 using System.Text.RegularExpressions;
 
 namespace QuaraDor.Security.SAML20.Tools

@@ -1,0 +1,7 @@
+namespace QuaraDor.Practices.LayerSupportClasses.Features.Converters;
+
+public interface IPdfConverterService
+{
+    Task<byte[]> ConvertHtmlToStreamAsync(string htmlContent, PdfConverterConfig config);
+    Task ConvertHtmlToPdfAsync(string htmlContent, string filePath, PdfConverterConfig config);
+}
