@@ -128,7 +128,6 @@ Candidates :
 					if (result.Status == PatternMatchStatus.FullyFound)
 					{
 						ReplaceTextInRun(run, text.Replace(originalPattern, replacement));
-						i++; // Skip the next run because it's already processed
 					}
 					else if (result.Status == PatternMatchStatus.PartiallyFound)
 					{
@@ -145,7 +144,7 @@ Candidates :
 							{
 								// Combine the run2 content into run and delete run2
 								ReplaceTextAcrossRuns(runs, i, j, originalPattern, replacement);
-								i = j + 1; // Skip the runs that have been processed
+								i = j - 1; // Go on from the run where the pattern ended
 								patternMatched = true;
 								break;
 							}
