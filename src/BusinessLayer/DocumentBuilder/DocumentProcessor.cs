@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using QuaraDor.Practices.LayerSupportClasses.Features.Storage.Common;
@@ -76,14 +77,42 @@ public class DocumentProcessor : IDocumentProcessor
 
 	public static string ConvertToPdf(string fullPathInputFile, string fullPathOutputPdfFile)
 	{
-		throw new NotImplementedException(@"
-For the moment no open source / free library found to do that simply.
-Hypothesis: no link with Microsoft Word installation (otherwise there is some solutions with microsoft word interop)
-Candidates :
-   - just to begin with very serious limitations is Spire.Doc.Net free : only 3 pages max per document, but is simple to used.
-   - to investigate : convert docx -> html -> pdf (html -> pdf can be done with iTextSharp)
-   - ...
-");
+		string outputDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+		Directory.CreateDirectory(outputDirectory);
+		try
+		{
+			int convertTimeOut = 120000;
+
+			ProcessStartInfo myProcessStartInfo = new ProcessStartInfo();
+			myProcessStartInfo.FileName = "soffice";
+			myProcessStartInfo.ArgumentList.Add("-env:UserInstallation=" + new Uri(Path.Combine(outputDirectory, "profile")).AbsoluteUri);
+			myProcessStartInfo.ArgumentList.Add("--headless");
+			myProcessStartInfo.ArgumentList.Add("--convert-to");
+			myProcessStartInfo.ArgumentList.Add("pdf");
+			myProcessStartInfo.ArgumentList.Add("--outdir");
+			myProcessStartInfo.ArgumentList.Add(outputDirectory);
+			myProcessStartInfo.ArgumentList.Add(fullPathInputFile);
+			myProcessStartInfo.UseShellExecute = false;
+			myProcessStartInfo.CreateNoWindow = true;
+
+			using Process myProcess = Process.Start(myProcessStartInfo);
+			if (!myProcess.WaitForExit(convertTimeOut))
+			{
+				myProcess.Kill(true);
+				throw new ApplicationException("The converting process didn't respond in " + convertTimeOut + " ms");
+			}
+
+			string convertedFilePath = Path.Combine(outputDirectory, Path.GetFileNameWithoutExtension(fullPathInputFile) + ".pdf");
+			if (myProcess.ExitCode != 0 || !File.Exists(convertedFilePath))
+				throw new ApplicationException("Error while converting " + fullPathInputFile + " to pdf");
+
+			File.Move(convertedFilePath, fullPathOutputPdfFile, true);
+			return fullPathOutputPdfFile;
+		}
+		finally
+		{
+			Directory.Delete(outputDirectory, true);
+		}
 	}
 
 	internal PatternMatchResult CheckPatternInText(string text, string pattern)
