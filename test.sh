@@ -20,11 +20,21 @@ trap stop_services EXIT
 
 # What the tests call from outside.
 
+# Word templates and PDF (#3): LibreOffice converts Word to PDF, Chromium prints HTML, poppler-utils reads the PDFs.
+need_apt libreoffice-writer-nogui chromium poppler-utils
+
 if [ ${#apt_packages[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${apt_packages[@]}"
 fi
 
 # The services the tests use, on 127.0.0.1.
+
+# Word templates and PDF (#3): PuppeteerSharp launches Debian's chromium; as root it needs --no-sandbox,
+# which Debian's launcher reads from /etc/chromium.d/.
+export PUPPETEER_EXECUTABLE_PATH=/usr/bin/chromium
+if [ "$(id -u)" = 0 ] && [ ! -f /etc/chromium.d/no-sandbox ]; then
+  echo 'export CHROMIUM_FLAGS="$CHROMIUM_FLAGS --no-sandbox"' > /etc/chromium.d/no-sandbox
+fi
 
 dotnet test QuaraDor.Practices.slnx
