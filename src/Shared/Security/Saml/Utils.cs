@@ -183,11 +183,7 @@ namespace QuaraDor.Security.SAML20.Tools
 
             var signedXml = new SignedXml(doc);
 
-            string rsaKeyXmlString = key.PrivateKey.ToXmlString(true);
-            var cspParams = new CspParameters(24);//PROV_RSA_AES
-            var rsaKey = new RSACryptoServiceProvider(cspParams);
-            rsaKey.PersistKeyInCsp = false;
-            rsaKey.FromXmlString(rsaKeyXmlString);
+            var rsaKey = key.GetRSAPrivateKey();
 
             // Add the key to the SignedXml document.
             signedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
