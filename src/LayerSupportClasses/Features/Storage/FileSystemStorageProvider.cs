@@ -24,7 +24,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Storage
                 var uri = fileuri.Substring(_servicePath.ProjectBaseURL().Length).Split('?')[0].TrimStart('/');
                 if (!String.IsNullOrEmpty(containerPath))
                 {
-                    return containerPath + @"\" + uri;
+                    return Path.Combine(containerPath, uri);
                 }
                 else
                 {
