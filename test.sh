@@ -20,11 +20,23 @@ trap stop_services EXIT
 
 # What the tests call from outside.
 
+# Azure blob storage (issue 5): Node.js and npm, which install Azurite from stubs/package.json.
+command -v npm >/dev/null || need_apt nodejs npm
+
 if [ ${#apt_packages[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${apt_packages[@]}"
 fi
 
 # The services the tests use, on 127.0.0.1.
+
+# Azure blob storage (issue 5): Azurite's blob service on 127.0.0.1:10000, where UseDevelopmentStorage=true points.
+[ -x stubs/node_modules/.bin/azurite-blob ] || npm ci --prefix stubs --no-audit --no-fund
+azurite_data=$(mktemp -d)
+stubs/node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location "$azurite_data" \
+  --disableTelemetry >"$azurite_data.log" 2>&1 &
+started+=("kill $!; rm -rf $azurite_data $azurite_data.log")
+for _ in $(seq 60); do (: >/dev/tcp/127.0.0.1/10000) 2>/dev/null && break; sleep 0.5; done
+(: >/dev/tcp/127.0.0.1/10000) 2>/dev/null || { cat "$azurite_data.log"; echo "Azurite did not start" >&2; exit 1; }
 
 dotnet test QuaraDor.Practices.slnx
