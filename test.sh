@@ -20,11 +20,31 @@ trap stop_services EXIT
 
 # What the tests call from outside.
 
+# OpenID Connect sign-in (issue 7): curl waits for the identity-provider stand-in.
+need_apt curl
+
 if [ ${#apt_packages[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${apt_packages[@]}"
 fi
 
 # The services the tests use, on 127.0.0.1.
+
+# OpenID Connect sign-in (issue 7): the identity-provider stand-in stubs/OidcProvider, over HTTPS with a certificate
+# it makes at start; SSL_CERT_DIR adds that certificate to the system's trusted ones for the tests' HTTP clients.
+oidc_dir=$(mktemp -d) && mkdir "$oidc_dir/trust"
+dotnet build stubs/OidcProvider/OidcProvider.csproj -c Release -o "$oidc_dir/bin" -v q -nologo
+oidc_port=$(( 20000 + RANDOM % 20000 ))
+while (echo > "/dev/tcp/127.0.0.1/$oidc_port") 2>/dev/null; do oidc_port=$(( 20000 + RANDOM % 20000 )); done
+dotnet "$oidc_dir/bin/OidcProvider.dll" "$oidc_port" "$oidc_dir/trust" > "$oidc_dir/stub.log" 2>&1 &
+oidc_pid=$!
+started+=("kill $oidc_pid" "rm -rf $oidc_dir")
+export OIDC_STUB_URL="https://127.0.0.1:$oidc_port"
+for i in $(seq 60); do
+  curl -sf --cacert "$oidc_dir/trust/oidc-stub.pem" "$OIDC_STUB_URL/.well-known/openid-configuration" >/dev/null 2>&1 && break
+  if [ "$i" = 60 ] || ! kill -0 "$oidc_pid" 2>/dev/null; then cat "$oidc_dir/stub.log"; exit 1; fi
+  sleep 1
+done
+export SSL_CERT_DIR="$oidc_dir/trust:${SSL_CERT_DIR:-/etc/ssl/certs}"
 
 dotnet test QuaraDor.Practices.slnx
