@@ -40,7 +40,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.NHibernate
         public new bool Equals(object x, object y)
         {
             if (x == null || y == null)
-                return false;
+                return x == y;
 
             return x.Equals(y);
         }

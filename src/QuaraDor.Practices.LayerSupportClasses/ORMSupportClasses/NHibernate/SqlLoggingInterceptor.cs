@@ -587,7 +587,7 @@ namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
                 var entityCount = stats?.EntityCount ?? 0;
                 var collectionCount = stats?.CollectionCount ?? 0;
                 
-                Logger.Debug($"🔌 [{opId}] SESSION ({context}): Hash=0x{session.GetHashCode():X8}, Open={session.IsOpen}, Connected={session.IsConnected}, Dirty={session.IsDirty()}, FlushMode={session.FlushMode}, Entities={entityCount}, Collections={collectionCount}");
+                Logger.Debug($"🔌 [{opId}] SESSION ({context}): Hash=0x{session.GetHashCode():X8}, Open={session.IsOpen}, Connected={session.IsConnected}, FlushMode={session.FlushMode}, Entities={entityCount}, Collections={collectionCount}");
             }
             catch (Exception ex)
             {
