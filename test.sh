@@ -20,11 +20,24 @@ trap stop_services EXIT
 
 # What the tests call from outside.
 
+# PostgreSQL for the NHibernate tests (#11).
+need_apt postgresql
+
 if [ ${#apt_packages[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${apt_packages[@]}"
 fi
 
 # The services the tests use, on 127.0.0.1.
+
+# PostgreSQL for the NHibernate tests (#11): a throw-away cluster in a temp folder, run as the postgres user.
+pg_bin=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
+pg_dir=$(mktemp -d)
+chown postgres "$pg_dir"
+started+=("runuser -u postgres -- '$pg_bin/pg_ctl' -D '$pg_dir/data' -m fast -w stop; rm -rf '$pg_dir'")
+runuser -u postgres -- "$pg_bin/initdb" -D "$pg_dir/data" -A trust -U postgres >/dev/null
+runuser -u postgres -- "$pg_bin/pg_ctl" -D "$pg_dir/data" -l "$pg_dir/log" -w -o "-h 127.0.0.1 -p 55432 -k $pg_dir" start >/dev/null
+runuser -u postgres -- "$pg_bin/createdb" -h 127.0.0.1 -p 55432 quarador_tests
+export QUARADOR_TEST_POSTGRES="Host=127.0.0.1;Port=55432;Database=quarador_tests;Username=postgres"
 
 dotnet test QuaraDor.Practices.slnx
