@@ -6,7 +6,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.CsvI
     {
         public static int CountLines(Stream fileStream)
         {
-            using (var sr = new StreamReader(fileStream))
+            using (var sr = new StreamReader(fileStream, leaveOpen: true))
             {
                 int lineCount = 0;
                 while (sr.ReadLine() != null)
