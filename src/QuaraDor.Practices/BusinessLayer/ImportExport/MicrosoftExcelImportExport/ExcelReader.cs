@@ -230,11 +230,11 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
                             var cell = excelRow.Cell(columnNumber);
                             if (cell.HasFormula && !cell.CachedValue.IsBlank)
                             {
-                                row[columnNumber] = cell.CachedValue;
+                                row[columnNumber] = PlainValue(cell.CachedValue);
                             }
                             else
                             {
-                                row[columnNumber] = cell.Value; // If the cached value is a date it doesn't behave as expected. We get the float version if the date.
+                                row[columnNumber] = PlainValue(cell.Value); // If the cached value is a date it doesn't behave as expected. We get the float version if the date.
                             }
                         }
                         catch (Exception e)
@@ -246,6 +246,13 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
                 }
             }
         }
+
+        // ClosedXML gives the struct XLCellValue: the row holds its plain value (null for a blank cell, an error as its text).
+        private static object PlainValue(XLCellValue v) => v.Type switch
+        {
+            XLDataType.Blank => null, XLDataType.Boolean => v.GetBoolean(), XLDataType.Number => v.GetNumber(),
+            XLDataType.DateTime => v.GetDateTime(), XLDataType.TimeSpan => v.GetTimeSpan(), _ => v.ToString()
+        };
 
         public DataRow GetRow(int rowNumber, DataRow row)
         {
@@ -259,11 +266,11 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
                     var cell = excelRow.Cell(columnNumber);
                     if (cell.HasFormula && !cell.CachedValue.IsBlank)
                     {
-                        row[columnNumber] = cell.CachedValue;
+                        row[columnNumber] = PlainValue(cell.CachedValue);
                     }
                     else
                     {
-                        row[columnNumber] = cell.Value; // If the cached value is a date it doesn't behave as expected. We get the float version if the date.
+                        row[columnNumber] = PlainValue(cell.Value); // If the cached value is a date it doesn't behave as expected. We get the float version if the date.
                     }
                 }
                 catch (Exception e)
