@@ -20,6 +20,9 @@ trap stop_services EXIT
 
 # What the tests call from outside.
 
+# CSV/Excel import-export (#4): LibreOffice Calc for stubs/excelcnv.exe and for the tests' .xls workbook.
+need_apt libreoffice-calc-nogui
+
 if [ ${#apt_packages[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${apt_packages[@]}"
