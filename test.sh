@@ -32,6 +32,9 @@ need_apt curl
 # PostgreSQL for the NHibernate tests (#11).
 need_apt postgresql
 
+# CSV/Excel import-export (#4): LibreOffice Calc for stubs/excelcnv.exe and for the tests' .xls workbook.
+need_apt libreoffice-calc-nogui
+
 if [ ${#apt_packages[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${apt_packages[@]}"
