@@ -1,0 +1,46 @@
+using Newtonsoft.Json;
+using QuaraDor.Practices.LayerSupportClasses.Attributes;
+
+namespace Sample.Data.DataObjects;
+
+/// <summary>The child entity: an order of one customer.</summary>
+public class OrderDataObject : SampleDataObject
+{
+	private string _description;
+	private int _quantity;
+	private Guid _customerId;
+
+	public OrderDataObject(IServiceProvider serviceProvider) : base(serviceProvider)
+	{
+	}
+
+	[DataProperty, JsonProperty]
+	public virtual string Description { get => _description; set => Set(ref _description, value); }
+
+	[DataProperty, JsonProperty]
+	public virtual int Quantity { get => _quantity; set => Set(ref _quantity, value); }
+
+	[DataProperty, JsonProperty, ForeignKey(nameof(CustomerDataObject))]
+	public virtual Guid CustomerId { get => _customerId; set => Set(ref _customerId, value); }
+
+	[NavigationProperty(nameof(CustomerDataObject)), JsonProperty]
+	public virtual CustomerDataObject Customer
+	{
+		get => Related<CustomerDataObject>(CustomerId);
+		set
+		{
+			Relate(value);
+			CustomerId = value?.Id ?? Guid.Empty;
+		}
+	}
+
+	public bool ShouldSerializeCustomer() => IsIncluded(nameof(Customer));
+}
+
+public class OrderContainer : DataSetContainer<OrderDataObject>
+{
+}
+
+public class OrderCollectionContainer : DataSetCollectionContainer<OrderDataObject>
+{
+}

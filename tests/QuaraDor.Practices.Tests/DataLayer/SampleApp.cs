@@ -1,0 +1,67 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using QuaraDor.Practices.LayerSupportClasses.DataLayer;
+using Sample.Data.DataObjects;
+
+namespace QuaraDor.Practices.Tests.DataLayer;
+
+/// <summary>The sample application as its registration joins it; each request is a DI scope.</summary>
+internal sealed class SampleApp : IDisposable
+{
+    public ServiceProvider Root { get; }
+
+    public SampleApp(Action<IServiceCollection> configure = null)
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string> { ["RootNamespace"] = SampleDataObjectsRegistration.RootNamespace })
+            .Build());
+        services.AddSampleDataObjects();
+        configure?.Invoke(services);
+        Root = services.BuildServiceProvider();
+    }
+
+    /// <summary>A request scope, made the current request as ASP.NET Core does (DeleteResolver reads it).</summary>
+    public IServiceProvider Request()
+    {
+        var scope = Scope();
+        Root.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { RequestServices = scope };
+        return scope;
+    }
+
+    /// <summary>A scope of its own, outside the current request.</summary>
+    public IServiceProvider Scope() => Root.CreateScope().ServiceProvider;
+
+    public static IDataProvider<T> Provider<T>(IServiceProvider request) where T : SampleDataObject =>
+        request.GetRequiredService<IDataProvider<T>>();
+
+    /// <summary>Saves a customer with orders of the given quantities, in one deep save through an order's provider.</summary>
+    public async Task<CustomerDataObject> SeedAsync(string name, params int[] quantities)
+    {
+        var request = Scope();
+        var customer = request.GetRequiredService<CustomerDataObject>();
+        customer.Name = name;
+        OrderDataObject last = null;
+        foreach (var quantity in quantities)
+        {
+            last = request.GetRequiredService<OrderDataObject>();
+            last.Description = $"{name}-{quantity}";
+            last.Quantity = quantity;
+            last.Customer = customer;
+        }
+        if (last == null) await Provider<CustomerDataObject>(request).SaveAsync(customer);
+        else await Provider<OrderDataObject>(request).SaveAsync(last);
+        return customer;
+    }
+
+    public async Task<T> FindAsync<T>(Guid id) where T : SampleDataObject
+    {
+        var request = Scope();
+        var probe = request.GetRequiredService<T>();
+        probe.Id = id;
+        return await Provider<T>(request).GetAsync(probe);
+    }
+
+    public void Dispose() => Root.Dispose();
+}
