@@ -670,6 +670,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 
 
                 filterPredicateWrapper.Value = args.FilterPredicate;
+                filterArgumentsWrapper.Value = args.FilterArguments;
                 filterExpressionWrapper.Value = args.FilterExpression;
                 return args.Result;
             }

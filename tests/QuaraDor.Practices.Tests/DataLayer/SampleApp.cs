@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using QuaraDor.Practices.LayerSupportClasses.DataLayer;
+using QuaraDor.Practices.LayerSupportClasses.DataLayer.Extensions;
 using Sample.Data.DataObjects;
 
 namespace QuaraDor.Practices.Tests.DataLayer;
@@ -63,5 +64,25 @@ internal sealed class SampleApp : IDisposable
         return await Provider<T>(request).GetAsync(probe);
     }
 
+    /// <summary>The committed rows, as a new scope's store transaction sees them.</summary>
+    public List<T> Stored<T>() where T : SampleDataObject =>
+        ((SampleStoreTransaction)Scope().GetRequiredService<IDataTransactionAdapter>()).Rows<T>().ToList();
+
     public void Dispose() => Root.Dispose();
+}
+
+/// <summary>An extension that counts its initialisations and subscribes the handlers it is given.</summary>
+internal sealed class Extension<T> : IDataProviderExtension<T>
+{
+    private readonly Action<IDataProviderExtensionProvider> _subscribe;
+
+    public Extension(Action<IDataProviderExtensionProvider> subscribe) => _subscribe = subscribe;
+
+    public int Inits { get; private set; }
+
+    public void Init(IDataProvider dataProvider)
+    {
+        Inits++;
+        _subscribe((IDataProviderExtensionProvider)dataProvider);
+    }
 }
