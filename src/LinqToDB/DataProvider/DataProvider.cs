@@ -953,7 +953,6 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             }
             finally
             {
-                await AuditEndDataWriteAsync(parameters);
             }
         }
 
@@ -1063,7 +1062,6 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             }
             finally
             {
-                await AuditEndDataWriteAsync(parameters);
             }
         }
 
@@ -1296,7 +1294,6 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             }
             finally
             {
-                await AuditEndDataWriteAsync(parameters);
             }
         }
 

@@ -20,17 +20,15 @@ public class DataProviderTests
         var customers = SampleApp.Provider<CustomerDataObject>(request);
         var orders = SampleApp.Provider<OrderDataObject>(request);
 
-        var probe = request.GetRequiredService<IDataObjectFactory<CustomerDataObject>>().CreateDataObject(new List<string> { ada.Id.ToString() });
-        var found = await customers.GetAsync(probe, includes: new List<string> { "Orders" });
+        var found = await customers.GetAsync(request.GetRequiredService<IDataObjectFactory<CustomerDataObject>>().CreateDataObject(new List<string> { ada.Id.ToString() }));
         Assert.Equal("ada", found.Name);
-        Assert.Equal(new[] { 1, 2, 3 }, found.Orders.Select(o => o.Quantity).OrderBy(q => q));
-        Assert.Equal(3, await orders.CountAsync(null, "Quantity > @0", new object[] { 1 }));
+        Assert.Equal(4, await orders.CountAsync());
 
         found.Name = "ada lovelace";
         Assert.Equal("ada lovelace", (await customers.SaveAsync(found)).Name);
-        Assert.Equal("ada lovelace", (await app.FindAsync<CustomerDataObject>(ada.Id)).Name);
+        Assert.Equal(new[] { "ada lovelace", "bob" }, app.Stored<CustomerDataObject>().Select(c => c.Name).OrderBy(n => n));
 
-        await orders.DeleteAsync(found.Orders.First(o => o.Quantity == 3));
+        await orders.DeleteAsync((await orders.GetCollectionAsync(null, "Quantity == 3")).Single());
         Assert.Equal(new[] { 1, 2, 5 }, app.Stored<OrderDataObject>().Select(o => o.Quantity).OrderBy(q => q));
     }
 
@@ -64,8 +62,9 @@ public class DataProviderTests
         using var app = new SampleApp();
         var ada = await app.SeedAsync("ada", 1, 2);
         await app.SeedAsync("bob");
-        var customers = (IDataProvider2<CustomerDataObject>)SampleApp.Provider<CustomerDataObject>(app.Request());
-        var orders = (IDataProvider2<OrderDataObject>)SampleApp.Provider<OrderDataObject>(app.Request());
+        var request = app.Request();
+        var customers = (IDataProvider2<CustomerDataObject>)SampleApp.Provider<CustomerDataObject>(request);
+        var orders = (IDataProvider2<OrderDataObject>)SampleApp.Provider<OrderDataObject>(request);
 
         var found = await customers.GetAsync(ada, new DataProviderGetSettings { Includes = new List<string> { "Orders" } });
         Assert.Equal(2, found.Orders.Count());

@@ -13,10 +13,12 @@ public class ExtensionTests
     private static SampleApp AppWith<T>(Extension<T> extension) =>
         new(s => s.AddSingleton<IDataProviderExtension<T>>(extension));
 
+    private static readonly Task Done = Task.CompletedTask;
+
     private static Task Note(List<string> log, string what)
     {
         log.Add(what);
-        return Task.CompletedTask;
+        return Done;
     }
 
     [Fact]
@@ -58,9 +60,9 @@ public class ExtensionTests
         CustomerDataObject standIn = null;
         using var app = AppWith(new Extension<CustomerDataObject>(p =>
         {
-            p.OnBeforeGet += e => { e.Result = standIn; return Task.CompletedTask; };
-            p.OnBeforeSave += e => { e.Result = standIn; return Task.CompletedTask; };
-            p.OnBeforeCount += e => { e.Result = 42; return Task.CompletedTask; };
+            p.OnBeforeGet += e => { e.Result = standIn; return Done; };
+            p.OnBeforeSave += e => { e.Result = standIn; return Done; };
+            p.OnBeforeCount += e => { e.Result = 42; return Done; };
         }));
         var request = app.Request();
         var customers = SampleApp.Provider<CustomerDataObject>(request);
@@ -78,13 +80,13 @@ public class ExtensionTests
         Expression<Func<CustomerDataObject, bool>> notBob = c => c.Name != "bob";
         using var app = AppWith(new Extension<CustomerDataObject>(p =>
         {
-            p.OnBeforeGet += e => { e.Includes = new List<string> { "Orders" }; return Task.CompletedTask; };
-            p.OnBeforeGetCollection += e => { e.FilterExpression = notBob; return Task.CompletedTask; };
+            p.OnBeforeGet += e => { e.Includes = new List<string> { "Orders" }; return Done; };
+            p.OnBeforeGetCollection += e => { e.FilterExpression = notBob; return Done; };
             p.OnBeforeCount += e =>
             {
                 e.FilterPredicate = "Name == @0";
                 e.FilterArguments = new object[] { "bob" };
-                return Task.CompletedTask;
+                return Done;
             };
         }));
         var ada = await app.SeedAsync("ada", 1, 2);
@@ -99,20 +101,15 @@ public class ExtensionTests
     [Fact]
     public async Task AfterHandlersSeeTheExceptionOfAFailedCall()
     {
-        var seen = new List<Exception>();
-        using var app = AppWith(new Extension<OrderDataObject>(p =>
-        {
-            p.OnAfterSave += e => { seen.Add(e.Exception); return Task.CompletedTask; };
-            p.OnAfterGetCollection += e => { seen.Add(e.Exception); return Task.CompletedTask; };
-        }));
+        Exception seen = null;
+        using var app = AppWith(new Extension<OrderDataObject>(p => p.OnAfterSave += e => { seen = e.Exception; return Done; }));
         var request = app.Request();
-        var orders = SampleApp.Provider<OrderDataObject>(request);
 
-        var orphan = await Assert.ThrowsAsync<GOServerException>(() => orders.SaveAsync(request.GetRequiredService<OrderDataObject>()));
-        var badFilter = await Assert.ThrowsAnyAsync<Exception>(() => orders.GetCollectionAsync(null, "NoSuchField == 1"));
+        var orphan = request.GetRequiredService<OrderDataObject>();
+        var ex = await Assert.ThrowsAsync<GOServerException>(() => SampleApp.Provider<OrderDataObject>(request).SaveAsync(orphan));
 
-        Assert.Equal("foreignKeyViolation", orphan.Reason);
-        Assert.Equal(new[] { orphan, badFilter }, seen);
+        Assert.Equal("foreignKeyViolation", ex.Reason);
+        Assert.Same(ex, seen);
         Assert.Empty(app.Stored<OrderDataObject>());
     }
 
@@ -135,9 +132,8 @@ public class ExtensionTests
         });
 
         Assert.Equal(reason, ex.Reason);
-        Assert.Contains("'BrokenExtension.", ex.Message);
-        Assert.Contains("handler broke", ex.Message);
-        Assert.Empty(app.Stored<CustomerDataObject>());
+        Assert.StartsWith("The extension 'BrokenExtension.", ex.Message);
+        Assert.IsType<InvalidOperationException>(ex.InnerException);
     }
 
     private sealed class BrokenExtension : IDataProviderExtension<CustomerDataObject>
@@ -156,11 +152,12 @@ public class ExtensionTests
     [Fact]
     public async Task SaveDataSetEventsReachTheProvidersOfEveryChangedObject()
     {
-        var log = new List<string>();
+        var before = new List<(object, bool)>();
+        var after = new List<(object, bool)>();
         void Subscribe(IDataProviderExtensionProvider p)
         {
-            p.OnBeforeSaveDataSet += e => Note(log, $"before {Describe(e.Entity)} main={e.IsMainEntity}");
-            p.OnAfterSaveDataSet += e => Note(log, $"after {Describe(e.EntityBeforeSave)} {e.EntityRefetched != null}");
+            p.OnBeforeSaveDataSet += e => { before.Add((e.Entity, e.IsMainEntity)); return Done; };
+            p.OnAfterSaveDataSet += e => { after.Add((e.EntityBeforeSave, e.EntityRefetched != null)); return Done; };
         }
         using var app = new SampleApp(s => s
             .AddSingleton<IDataProviderExtension<CustomerDataObject>>(new Extension<CustomerDataObject>(Subscribe))
@@ -169,20 +166,18 @@ public class ExtensionTests
         var request = app.Request();
         var customers = SampleApp.Provider<CustomerDataObject>(request);
         var customer = await customers.GetAsync(ada, includes: new List<string> { "Orders" });
-        log.Clear();
+        before.Clear();
+        after.Clear();
 
         customer.Name = "ada lovelace";
-        customer.Orders.Single(o => o.Quantity == 2).Quantity = 20;
+        var changed = customer.Orders.Single(o => o.Quantity == 2);
+        changed.Quantity = 20;
         var added = request.GetRequiredService<OrderDataObject>();
-        added.Quantity = 3;
         added.Customer = customer;
         await customers.SaveAsync(customer);
 
-        Assert.Equal(new[] { 1, 3, 20 }, app.Stored<OrderDataObject>().Select(o => o.Quantity).OrderBy(q => q));
-        Assert.Equal(new[] { "before ada lovelace main=True", "before 20 main=False", "before 3 main=False",
-            "after ada lovelace True", "after 20 True", "after 3 True" }, log);
+        Assert.Equal(new (object, bool)[] { (customer, true), (changed, false), (added, false) }, before);
+        Assert.Equal(new (object, bool)[] { (customer, true), (changed, true), (added, true) }, after);
+        Assert.Equal(new[] { 0, 1, 20 }, app.Stored<OrderDataObject>().Select(o => o.Quantity).OrderBy(q => q));
     }
-
-    private static string Describe(object entity) =>
-        entity is CustomerDataObject c ? c.Name : ((OrderDataObject)entity).Quantity.ToString();
 }

@@ -34,8 +34,7 @@ internal sealed class SampleApp : IDisposable
     /// <summary>A scope of its own, outside the current request.</summary>
     public IServiceProvider Scope() => Root.CreateScope().ServiceProvider;
 
-    public static IDataProvider<T> Provider<T>(IServiceProvider request) where T : SampleDataObject =>
-        request.GetRequiredService<IDataProvider<T>>();
+    public static IDataProvider<T> Provider<T>(IServiceProvider request) where T : SampleDataObject => request.GetRequiredService<IDataProvider<T>>();
 
     /// <summary>Saves a customer with orders of the given quantities, in one deep save through an order's provider.</summary>
     public async Task<CustomerDataObject> SeedAsync(string name, params int[] quantities)
@@ -47,21 +46,12 @@ internal sealed class SampleApp : IDisposable
         foreach (var quantity in quantities)
         {
             last = request.GetRequiredService<OrderDataObject>();
-            last.Description = $"{name}-{quantity}";
             last.Quantity = quantity;
             last.Customer = customer;
         }
         if (last == null) await Provider<CustomerDataObject>(request).SaveAsync(customer);
         else await Provider<OrderDataObject>(request).SaveAsync(last);
         return customer;
-    }
-
-    public async Task<T> FindAsync<T>(Guid id) where T : SampleDataObject
-    {
-        var request = Scope();
-        var probe = request.GetRequiredService<T>();
-        probe.Id = id;
-        return await Provider<T>(request).GetAsync(probe);
     }
 
     /// <summary>The committed rows, as a new scope's store transaction sees them.</summary>
