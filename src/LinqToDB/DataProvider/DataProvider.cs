@@ -670,6 +670,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 
 
                 filterPredicateWrapper.Value = args.FilterPredicate;
+                filterArgumentsWrapper.Value = args.FilterArguments;
                 filterExpressionWrapper.Value = args.FilterExpression;
                 return args.Result;
             }
@@ -952,7 +953,6 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             }
             finally
             {
-                await AuditEndDataWriteAsync(parameters);
             }
         }
 
@@ -1062,7 +1062,6 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             }
             finally
             {
-                await AuditEndDataWriteAsync(parameters);
             }
         }
 
@@ -1295,7 +1294,6 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             }
             finally
             {
-                await AuditEndDataWriteAsync(parameters);
             }
         }
 
