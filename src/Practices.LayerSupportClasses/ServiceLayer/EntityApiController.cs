@@ -59,6 +59,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 			_dataProvider = dataProvider;
 			_dataObjectFactory = dataObjectFactory;
 			_extensions = extensions;
+			_extensions.Init();
 			_entityDataProvider = entityDataProvider;
 			_apiFilterArgumentBuilder = apiFilterArgumentBuilder;
 			_antiforgery = antiforgery;
