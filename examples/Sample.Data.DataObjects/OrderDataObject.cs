@@ -9,6 +9,8 @@ public class OrderDataObject : SampleDataObject
 	private string _description;
 	private int _quantity;
 	private Guid _customerId;
+	private string _invoice;
+	private string _invoiceInternalName;
 
 	public OrderDataObject(IServiceProvider serviceProvider) : base(serviceProvider)
 	{
@@ -19,6 +21,13 @@ public class OrderDataObject : SampleDataObject
 
 	[DataProperty, JsonProperty]
 	public virtual int Quantity { get => _quantity; set => Set(ref _quantity, value); }
+
+	/// <summary>A document field: the invoice's file name for the client; its file in storage is <see cref="InvoiceInternalName"/>.</summary>
+	[DataProperty, JsonProperty]
+	public virtual string Invoice { get => _invoice; set => Set(ref _invoice, value); }
+
+	[DataProperty, JsonProperty]
+	public virtual string InvoiceInternalName { get => _invoiceInternalName; set => Set(ref _invoiceInternalName, value); }
 
 	[DataProperty, JsonProperty, ForeignKey(nameof(CustomerDataObject))]
 	public virtual Guid CustomerId { get => _customerId; set => Set(ref _customerId, value); }
