@@ -197,7 +197,7 @@ namespace QuaraDor.Practices.Web.Remote
 
             //Adding query params to the URL (get, list and count)
             if ( method != "POST" )
-                madeURL = madeURL + "?" + String.Join( "&", queryParams.Select( p => p.Key + "=" + p.Value ) );
+                madeURL = madeURL + (madeURL.Contains("?") ? "&" : "?") + String.Join( "&", queryParams.Select( p => p.Key + "=" + p.Value ) );
 
 
             //Preper HTTP request
