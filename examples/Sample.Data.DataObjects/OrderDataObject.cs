@@ -22,13 +22,6 @@ public class OrderDataObject : SampleDataObject
 	[DataProperty, JsonProperty]
 	public virtual int Quantity { get => _quantity; set => Set(ref _quantity, value); }
 
-	/// <summary>A document field: the invoice's file name for the client; its file in storage is <see cref="InvoiceInternalName"/>.</summary>
-	[DataProperty, JsonProperty]
-	public virtual string Invoice { get => _invoice; set => Set(ref _invoice, value); }
-
-	[DataProperty, JsonProperty]
-	public virtual string InvoiceInternalName { get => _invoiceInternalName; set => Set(ref _invoiceInternalName, value); }
-
 	[DataProperty, JsonProperty, ForeignKey(nameof(CustomerDataObject))]
 	public virtual Guid CustomerId { get => _customerId; set => Set(ref _customerId, value); }
 
@@ -44,6 +37,13 @@ public class OrderDataObject : SampleDataObject
 	}
 
 	public bool ShouldSerializeCustomer() => IsIncluded(nameof(Customer));
+
+	/// <summary>A document field: the invoice's file name for the client; its file in storage is <see cref="InvoiceInternalName"/>.</summary>
+	[DataProperty, JsonProperty]
+	public virtual string Invoice { get => _invoice; set => Set(ref _invoice, value); }
+
+	[DataProperty, JsonProperty]
+	public virtual string InvoiceInternalName { get => _invoiceInternalName; set => Set(ref _invoiceInternalName, value); }
 }
 
 public class OrderContainer : DataSetContainer<OrderDataObject>
