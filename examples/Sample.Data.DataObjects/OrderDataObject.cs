@@ -8,6 +8,7 @@ public class OrderDataObject : SampleDataObject
 {
 	private string _description;
 	private int _quantity;
+	private bool _shipped;
 	private Guid _customerId;
 
 	public OrderDataObject(IServiceProvider serviceProvider) : base(serviceProvider)
@@ -19,6 +20,10 @@ public class OrderDataObject : SampleDataObject
 
 	[DataProperty, JsonProperty]
 	public virtual int Quantity { get => _quantity; set => Set(ref _quantity, value); }
+
+	/// <summary>A shipped order is kept: it blocks the delete of itself and of its customer.</summary>
+	[DataProperty, JsonProperty]
+	public virtual bool Shipped { get => _shipped; set => Set(ref _shipped, value); }
 
 	[DataProperty, JsonProperty, ForeignKey(nameof(CustomerDataObject))]
 	public virtual Guid CustomerId { get => _customerId; set => Set(ref _customerId, value); }

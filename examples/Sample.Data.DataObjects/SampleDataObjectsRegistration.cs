@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using QuaraDor.Practices.Datalayer;
 using QuaraDor.Practices.LayerSupportClasses.DataLayer;
+using QuaraDor.Practices.LayerSupportClasses.DataLayer.Extensions;
 using QuaraDor.Practices.LayerSupportClasses.Features.Threading;
 using QuaraDor.Practices.Logging;
 using QuaraDor.Practices.ORMSupportClasses;
@@ -30,6 +31,8 @@ public static class SampleDataObjectsRegistration
 
 		services.AddEntity<CustomerDataObject, CustomerContainer, CustomerCollectionContainer>();
 		services.AddEntity<OrderDataObject, OrderContainer, OrderCollectionContainer>();
+		services.AddTransient<IDataProviderExtension<CustomerDataObject>, CustomerDeleteHandler>();
+		services.AddTransient<IDataProviderExtension<OrderDataObject>, OrderDeleteHandler>();
 		return services;
 	}
 
