@@ -85,7 +85,7 @@ namespace QuaraDor.Practices.ORMSupportClasses
             {
                 // Don't put obj, put a copy
                 var copy = obj.Clone(recursive: deep) as T;
-                _underlying.AddObject(copy);
+                foreach (var o in deep && copy.ObjectsDataSet != null ? copy.ObjectsDataSet.GetAllObjects().ToArray() : new IDataObject[] { copy }) _underlying.AddObject(o);
                 realInstance = _underlying.GetObject(copy);
             }
             else
@@ -100,7 +100,7 @@ namespace QuaraDor.Practices.ORMSupportClasses
                         var toMove = obj.ObjectsDataSet.GetAllObjects().ToArray();
                         foreach (var o in toMove)
                         {
-                            obj.ObjectsDataSet.RemoveObject(o);
+                            o.ObjectsDataSet.RemoveObject(o);
                             o.ObjectsDataSet = null;
                             _underlying.AddObject(o);
                         }
