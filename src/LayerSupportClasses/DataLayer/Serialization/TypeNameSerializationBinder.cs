@@ -9,11 +9,11 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer.Serialization
     /// </summary>
     public class TypeNameSerializationBinder : ISerializationBinder
     {
-        public string TypeFormat { get; private set; }
+        private readonly string _typeFormat;
 
         public TypeNameSerializationBinder(string typeFormat)
         {
-            TypeFormat = typeFormat;
+            _typeFormat = typeFormat;
         }
 
         public void BindToName(Type serializedType, out string assemblyName, out string typeName)
@@ -24,7 +24,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer.Serialization
 
         public Type BindToType(string assemblyName, string typeName)
         {
-            return Type.GetType(string.Format(TypeFormat, typeName), true);
+            return Type.GetType(string.Format(_typeFormat, typeName), true);
         }
     }
 }
