@@ -124,7 +124,7 @@ public class DocumentProcessor : IDocumentProcessor
 		for (int i = 1; i <= pattern.Length; i++)
 		{
 			string partialPattern = pattern.Substring(0, i);
-			startIndex = text.IndexOf(partialPattern);
+			startIndex = text.LastIndexOf(partialPattern);
 
 			if (startIndex != -1 && text.EndsWith(partialPattern))
 			{
@@ -169,7 +169,7 @@ public class DocumentProcessor : IDocumentProcessor
 						for (; j < runs.Count; j++)
 						{
 							combinedText += runs[j].InnerText;
-							if (combinedText.Contains(originalPattern))
+							if (combinedText.Substring(startIndexInRun).StartsWith(originalPattern))
 							{
 								// Combine the run2 content into run and delete run2
 								ReplaceTextAcrossRuns(runs, i, j, originalPattern, replacement);
@@ -187,7 +187,7 @@ public class DocumentProcessor : IDocumentProcessor
 						if (!patternMatched)
 						{
 							// Continue search from the last checked position
-							i = j;
+							i = j - 1;
 						}
 					}
 				}
@@ -237,6 +237,6 @@ public class DocumentProcessor : IDocumentProcessor
 	private void ReplaceTextInRun(Run run, string newText)
 	{
 		run.RemoveAllChildren<Text>();
-		run.AppendChild(new Text(newText));
+		run.AppendChild(new Text(newText) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve });
 	}
 }

@@ -105,6 +105,7 @@ public class DocumentProcessorTests : IDisposable
     [InlineData("x {A|} {A} y", "x 1 1 y")]
     [InlineData("{|A|} and {A}", "1 and 1")]
     [InlineData("a {A} b {A}|{B}", "a 1 b 1{B}")]
+    [InlineData("Set {|x {A}", "Set {x 1")]
     public void FillsStreamIntoNewStreamWhereverWordSplitsRuns(string runs, string expected)
     {
         using var input = Docx(runs);
@@ -114,6 +115,36 @@ public class DocumentProcessorTests : IDisposable
 
         Assert.Equal(new[] { expected }, Paragraphs(output));
         Assert.Equal(new[] { runs.Replace("|", "") }, Paragraphs(input));
+    }
+
+    [Theory]
+    [InlineData("Name", "Amount")]
+    [InlineData("Amount", "Name")]
+    public void FillsPlaceholderThatStartsAtTheEndOfARunInEitherOrder(string first, string second)
+    {
+        var values = new Dictionary<string, string> { ["Name"] = "Ada", ["Amount"] = "12.50" };
+        using var input = Docx("{Name} owes {|Amount}.");
+        using var output = new MemoryStream();
+
+        new DocumentProcessor(null).SearchAndReplaceAndSaveAs(input,
+            new DocumentParameters().WithParam(first, values[first]).WithParam(second, values[second]), output);
+
+        Assert.Equal(new[] { "Ada owes 12.50." }, Paragraphs(output));
+    }
+
+    [Fact]
+    public void KeepsTheSpacesBesideReplacedText()
+    {
+        using var input = Docx("Order {Id} |ships Monday.");
+        using var output = new MemoryStream();
+
+        new DocumentProcessor(null).SearchAndReplaceAndSaveAs(input, new DocumentParameters().WithParam("Id", "A-17"), output);
+
+        output.Position = 0;
+        using var doc = WordprocessingDocument.Open(output, false);
+        var filled = doc.MainDocumentPart.Document.Body.Descendants<Text>().First();
+        Assert.Equal("Order A-17 ", filled.Text);
+        Assert.Equal(SpaceProcessingModeValues.Preserve, filled.Space?.Value);
     }
 
     [Fact]
