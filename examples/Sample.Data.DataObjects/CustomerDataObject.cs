@@ -15,8 +15,10 @@ public class CustomerDataObject : SampleDataObject
 	[DataProperty, JsonProperty]
 	public virtual string Name { get => _name; set => Set(ref _name, value); }
 
-	[NavigationProperty(nameof(OrderDataObject), isCollection: true)]
+	[NavigationProperty(nameof(OrderDataObject), isCollection: true), JsonProperty]
 	public virtual IEnumerable<OrderDataObject> Orders => Referencing<OrderDataObject>(o => o.CustomerId == Id);
+
+	public bool ShouldSerializeOrders() => IsIncluded(nameof(Orders));
 }
 
 public class CustomerContainer : DataSetContainer<CustomerDataObject>

@@ -17,6 +17,6 @@ public class EntityDataProvider : IEntityDataProvider
 
 	public IDataProvider GetDataProviderForEntity(IDataObject entity)
 	{
-		return (IDataProvider)_serviceProvider.GetRequiredService(typeof(IDataProvider<>).MakeGenericType(entity.GetType()));
+		return (IDataProvider)_serviceProvider.GetService(typeof(IDataProvider<>).MakeGenericType(entity.GetType()));
 	}
 }

@@ -3,8 +3,6 @@
 // md:EntityDescriptor and serialising a samlp:AuthnRequest. The enums they share are in AuthSettings.cs.
 namespace AuthLib.Security.Saml20;
 
-using System.Xml.Serialization;
-
 
 [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
 [System.SerializableAttribute()]
@@ -266,10 +264,6 @@ public partial class AuthnRequestType {
     
     private string providerNameField;
     
-    private XmlSerializerNamespaces xmlnsField = new XmlSerializerNamespaces(new[] {
-                new System.Xml.XmlQualifiedName("samlp", "urn:oasis:names:tc:SAML:2.0:protocol"),
-                new System.Xml.XmlQualifiedName("saml", "urn:oasis:names:tc:SAML:2.0:assertion")});
-    
     [System.Xml.Serialization.XmlElementAttribute(Namespace="urn:oasis:names:tc:SAML:2.0:assertion")]
     public NameIDType Issuer {
         get {
@@ -357,17 +351,6 @@ public partial class AuthnRequestType {
         }
         set {
             this.providerNameField = value;
-        }
-    }
-    
-    // Not generated: declares the samlp/saml prefixes on the serialised request.
-    [System.Xml.Serialization.XmlNamespaceDeclarationsAttribute()]
-    public XmlSerializerNamespaces Xmlns {
-        get {
-            return this.xmlnsField;
-        }
-        set {
-            this.xmlnsField = value;
         }
     }
 }

@@ -50,8 +50,6 @@ app.MapGet("/.well-known/openid-configuration", () => Results.Json(new Dictionar
 
 app.MapGet("/jwks", () => Results.Json(new { keys = new[] { new { kty = "RSA", use = "sig", alg = "RS256", kid = jwk.Kid, n = jwk.N, e = jwk.E } } }));
 
-app.MapPost("/token", () => Results.BadRequest(new { error = "unsupported_grant_type" }));
-
 app.MapGet("/authorize", (HttpRequest request) =>
 {
     string clientId = request.Query["client_id"], redirectUri = request.Query["redirect_uri"], user = request.Query["login_hint"];

@@ -21,7 +21,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer.DataProviders
             }
             else
             {
-                regex = new Regex(@"(\b" + property + @"\b\.Contains\(""(.*)""\))");
+                regex = new Regex(@"(\b" + property + @"\b\.Contains\(""(.*?)""\))");
                 match = regex.Match(filterpredicate);
                 if (match.Success)
                 {
@@ -31,7 +31,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer.DataProviders
                 }
                 else
                 {
-                    regex = new Regex(@"(\b" + property + @"\b\.StartsWith\(""(.*)""\))");
+                    regex = new Regex(@"(\b" + property + @"\b\.StartsWith\(""(.*?)""\))");
                     match = regex.Match(filterpredicate);
                     if (match.Success)
                     {

@@ -137,17 +137,23 @@ public class EntityApiTests
     public async Task SerializationFilterWritesObjectGraphOrDataSetJson()
     {
         await using var example = await Example.StartAsync();
-        await example.SeedAsync("ada", 2);
+        var (ada, _) = await example.SeedAsync("ada", 2);
 
         var byRef = await example.Client.GetStringAsync("api/order/list?include=Customer&ByRef=true&sortOrder=Quantity");
         var plain = JArray.Parse(await example.Client.GetStringAsync("api/order/list?include=Customer&sortOrder=Quantity"));
         var dataSet = JObject.Parse(await example.Client.GetStringAsync("dataset/api/order/list?include=Customer"));
+        var customer = await example.Client.GetStringAsync($"api/customer/byid/{ada.Id}?include=Orders");
+        await example.SignAsync();
+        var posted = await example.PostAsync("api/customer", customer.Replace("\"ada\"", "\"ada lovelace\""));
 
         var values = (JArray)JObject.Parse(byRef)["$values"];
         Assert.Equal("OrderDataObject", (string)values[0]["$type"]);
         Assert.Equal((string)values[0]["Customer"]["$id"], (string)values[1]["Customer"]["$ref"]);
         Assert.All(plain, o => Assert.Equal("ada", (string)o["Customer"]["Name"]));
         Assert.DoesNotContain("$ref", plain.ToString());
+        Assert.Equal(2, JObject.Parse(customer)["Orders"].Count());
+        Assert.Equal("ada lovelace", (string)JObject.Parse(await posted.Content.ReadAsStringAsync())["Name"]);
+        Assert.Equal("2", await example.Client.GetStringAsync("api/order/count"));
         Assert.Equal("SampleObjectsDataSet", (string)dataSet["ObjectsDataSet"]["$type"]);
         Assert.Equal(2, dataSet["InternalObjectIds"].Count());
         Assert.Equal((1, 2), (dataSet["ObjectsDataSet"]["CustomerObjects"].Count(), dataSet["ObjectsDataSet"]["OrderObjects"].Count()));

@@ -11,6 +11,8 @@ public class DataLayerHelpersTests
     [InlineData("e => e.Name == \"bob\" || e.Age > 3", "bob", MatchType.Equals)]
     [InlineData("e => e.Name.Contains(\"ob\")", "ob", MatchType.Contains)]
     [InlineData("e => e.Name.StartsWith(\"bo\")", "bo", MatchType.StartWith)]
+    [InlineData("e => e.Name.Contains(\"smith\") && e.Phone.StartsWith(\"+31\")", "smith", MatchType.Contains)]
+    [InlineData("e => e.Name.StartsWith(\"+31\") && e.Email.Contains(\"smith\")", "+31", MatchType.StartWith)]
     [InlineData("e => e.Name == \"say \\\"hi\\\"\"", "say \\\"hi\\\"", MatchType.Equals)]
     [InlineData("e => e.Nickname == \"bob\"", null, MatchType.NoMatch)]
     public void PropertyIsReadFromFilterPredicate(string filter, string expected, MatchType expectedMatch)

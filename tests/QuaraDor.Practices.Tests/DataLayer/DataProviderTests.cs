@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using QuaraDor.Practices.LayerSupportClasses.DataLayer;
 using QuaraDor.Practices.LayerSupportClasses.DataLayer.Extensions;
 using QuaraDor.Practices.ORMSupportClasses;
@@ -80,6 +81,21 @@ public class DataProviderTests
         Assert.Equal(7, (await orders.SaveAsync(order, new DataProviderSaveSettings { DeepDataMapping = false })).Quantity);
         await orders.DeleteAsync(order, new DataProviderDeleteSettings());
         Assert.Single(app.Stored<OrderDataObject>());
+    }
+
+    // The data-set notify loop skips an object whose entity type has no data provider.
+    [Fact]
+    public async Task SavesADataSetHoldingAnEntityWithoutDataProvider()
+    {
+        using var app = new SampleApp(s => s.RemoveAll<IDataProvider<OrderDataObject>>());
+        var request = app.Request();
+        var customer = request.GetRequiredService<CustomerDataObject>();
+        customer.Name = "ada";
+        request.GetRequiredService<OrderDataObject>().Customer = customer;
+
+        await SampleApp.Provider<CustomerDataObject>(request).SaveAsync(customer);
+
+        Assert.Equal("ada", Assert.Single(app.Stored<CustomerDataObject>()).Name);
     }
 
     [Fact]
