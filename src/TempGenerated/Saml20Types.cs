@@ -3,7 +3,6 @@
 // md:EntityDescriptor and serialising a samlp:AuthnRequest. The enums they share are in AuthSettings.cs.
 namespace AuthLib.Security.Saml20;
 
-
 [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
 [System.SerializableAttribute()]
 [System.Diagnostics.DebuggerStepThroughAttribute()]

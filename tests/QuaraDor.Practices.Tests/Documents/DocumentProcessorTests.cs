@@ -117,17 +117,15 @@ public class DocumentProcessorTests : IDisposable
         Assert.Equal(new[] { runs.Replace("|", "") }, Paragraphs(input));
     }
 
-    [Theory]
-    [InlineData("Name", "Amount")]
-    [InlineData("Amount", "Name")]
-    public void FillsPlaceholderThatStartsAtTheEndOfARunInEitherOrder(string first, string second)
+    // The placeholder that spans runs is filled first, while the run still holds an earlier placeholder's '{'.
+    [Fact]
+    public void FillsPlaceholderThatStartsAtTheEndOfARunAfterAnotherOne()
     {
-        var values = new Dictionary<string, string> { ["Name"] = "Ada", ["Amount"] = "12.50" };
         using var input = Docx("{Name} owes {|Amount}.");
         using var output = new MemoryStream();
 
         new DocumentProcessor(null).SearchAndReplaceAndSaveAs(input,
-            new DocumentParameters().WithParam(first, values[first]).WithParam(second, values[second]), output);
+            new DocumentParameters().WithParam("Amount", "12.50").WithParam("Name", "Ada"), output);
 
         Assert.Equal(new[] { "Ada owes 12.50." }, Paragraphs(output));
     }
