@@ -156,9 +156,11 @@ public class DocumentProcessor : IDocumentProcessor
 
 					if (result.Status == PatternMatchStatus.FullyFound)
 					{
-						ReplaceTextInRun(run, text.Replace(originalPattern, replacement));
+						text = text.Replace(originalPattern, replacement);
+						ReplaceTextInRun(run, text);
+						result = CheckPatternInText(text, originalPattern); // the placeholder may also start at the end of the run
 					}
-					else if (result.Status == PatternMatchStatus.PartiallyFound)
+					if (result.Status == PatternMatchStatus.PartiallyFound)
 					{
 						// Handle the case where the pattern spans multiple runs
 						int startIndexInRun = result.Index;

@@ -106,6 +106,7 @@ public class DocumentProcessorTests : IDisposable
     [InlineData("{|A|} and {A}", "1 and 1")]
     [InlineData("a {A} b {A}|{B}", "a 1 b 1{B}")]
     [InlineData("Set {|x {A}", "Set {x 1")]
+    [InlineData("{A} and {A|}", "1 and 1")]
     public void FillsStreamIntoNewStreamWhereverWordSplitsRuns(string runs, string expected)
     {
         using var input = Docx(runs);
