@@ -25,6 +25,16 @@ public class SecurityHelpersTests
     }
 
     [Fact]
+    public void AlteredEncryptedStringIsRefused()
+    {
+        ICryptoHelper crypto = new CryptoHelper();
+        var bytes = Convert.FromBase64String(crypto.EncryptObject(new Secret("alice", 7)));
+        bytes[9] ^= 1; // the IV byte over the "a" of "alice": unauthenticated CBC would decrypt "`lice"
+
+        Assert.Throws<CryptographicException>(() => crypto.DecryptObject<Secret>(Convert.ToBase64String(bytes)));
+    }
+
+    [Fact]
     public void PkceChallengeIsBase64UrlOfSha256OfVerifier()
     {
         var verifier = PkceUtil.GenerateCodeVerifier();

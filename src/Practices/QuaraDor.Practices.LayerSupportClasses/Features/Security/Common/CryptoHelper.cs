@@ -8,11 +8,14 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.Common
     public class CryptoHelper: ICryptoHelper
     {
         private readonly byte[] _encryptionKey;
+        private readonly byte[] _authenticationKey;
 
         public CryptoHelper()
         {
             _encryptionKey = new byte[32]; // AES-256 key size
             RandomNumberGenerator.Fill(_encryptionKey);
+            _authenticationKey = new byte[32]; // HMAC-SHA256 key size
+            RandomNumberGenerator.Fill(_authenticationKey);
         }
 
         public string EncryptObject<T>(T obj)
@@ -37,9 +40,11 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.Common
             using var encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV);
             var encryptedBytes = encryptor.TransformFinalBlock(plainBytes, 0, plainBytes.Length);
 
-            var result = new byte[aesAlg.IV.Length + encryptedBytes.Length];
+            var result = new byte[aesAlg.IV.Length + encryptedBytes.Length + HMACSHA256.HashSizeInBytes];
             Buffer.BlockCopy(aesAlg.IV, 0, result, 0, aesAlg.IV.Length);
             Buffer.BlockCopy(encryptedBytes, 0, result, aesAlg.IV.Length, encryptedBytes.Length);
+            // IV and cipher are authenticated (encrypt-then-MAC): a changed string is refused before it is decrypted.
+            HMACSHA256.HashData(_authenticationKey, result.AsSpan(0, aesAlg.IV.Length + encryptedBytes.Length), result.AsSpan(aesAlg.IV.Length + encryptedBytes.Length));
 
             return Convert.ToBase64String(result);
         }
@@ -49,9 +54,12 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.Common
             using var aesAlg = Aes.Create();
             aesAlg.Key = _encryptionKey;
             var fullCipher = Convert.FromBase64String(encryptedText);
+            var mac = fullCipher.Length - HMACSHA256.HashSizeInBytes;
+            if (mac < 0 || !CryptographicOperations.FixedTimeEquals(HMACSHA256.HashData(_authenticationKey, fullCipher.AsSpan(0, mac)), fullCipher.AsSpan(mac)))
+                throw new CryptographicException("The encrypted string was altered.");
 
             var iv = new byte[aesAlg.BlockSize / 8];
-            var cipher = new byte[fullCipher.Length - iv.Length];
+            var cipher = new byte[mac - iv.Length];
 
             Buffer.BlockCopy(fullCipher, 0, iv, 0, iv.Length);
             Buffer.BlockCopy(fullCipher, iv.Length, cipher, 0, cipher.Length);
