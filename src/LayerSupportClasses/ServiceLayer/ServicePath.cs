@@ -49,7 +49,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
         public string BaseURL()
         {
             HttpContext context = _httpContextAccessor.HttpContext;
-            var absUrl = UriHelper.GetEncodedUrl(context.Request);
+            var absUrl = context != null ? UriHelper.GetEncodedUrl(context.Request) : _threadContext.BaseUrl;
             var uri = new Uri(absUrl);
             return (uri.Scheme + "://" + uri.Host).TrimEnd('/');
         }

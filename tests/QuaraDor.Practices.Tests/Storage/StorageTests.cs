@@ -44,6 +44,7 @@ public class StorageTests : IDisposable
         Assert.Equal("hello", await Read(storage, url));
         await storage.DeleteFile(url, false);
         Assert.False(File.Exists(onDisk));
+        Assert.Equal("https://apps.example.org", ((ServicePath)scope.ServiceProvider.GetRequiredService<IServicePath>()).BaseURL());
     }
 
     [Fact]
@@ -70,12 +71,14 @@ public class StorageTests : IDisposable
         Assert.Equal("Unsupported File Mode", ex.Message);
     }
 
-    [Fact]
-    public async Task BlobIsWrittenReadAndDeletedThroughAProjectUrl()
+    [Theory]
+    [InlineData(BaseUrl + "/")]
+    [InlineData("")] // a path relative to the project
+    public async Task BlobIsWrittenReadAndDeletedThroughAProjectUrl(string projectUrl)
     {
         using var scope = OutsideRequest(Settings("AzureStorageProvider"));
         var storage = scope.ServiceProvider.Storage();
-        var url = $"{BaseUrl}/{_container}/2024/note.txt";
+        var url = $"{projectUrl}{_container}/2024/note.txt";
 
         await Write(storage, url, "hello");
 

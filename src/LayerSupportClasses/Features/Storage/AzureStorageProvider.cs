@@ -27,8 +27,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Storage
         }
         public async Task DeleteFile(String fileToDelete, bool deleteHistory)
         {
-            Task<CloudBlockBlob> blockBlob = GetBlockBlob(fileToDelete);
-            await blockBlob.Result.DeleteAsync(
+            CloudBlockBlob blockBlob = await GetBlockBlob(fileToDelete);
+            await blockBlob.DeleteAsync(
                       deleteHistory ? DeleteSnapshotsOption.IncludeSnapshots : DeleteSnapshotsOption.None, null, null, null);
         }
 
@@ -39,7 +39,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Storage
 
         public async Task<Stream> GetFileStream(String filePath, System.IO.FileMode mode)
         {
-            var blockBlob = GetBlockBlob(filePath).Result;
+            var blockBlob = await GetBlockBlob(filePath);
 
             if (mode == System.IO.FileMode.Open)
             {
@@ -64,8 +64,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Storage
             var storageAccount = CloudStorageAccount.Parse(_configuration["StorageConnectionString"]);
             if (!filePath.StartsWith("http://") && !filePath.StartsWith("https://"))
             {
-                var env = (IWebHostEnvironment)_httpContextAccessor.HttpContext.RequestServices.GetRequiredService(typeof(IWebHostEnvironment));
-                filePath = Path.Combine(env.WebRootPath, filePath);
+                filePath = _servicePath.ProjectBaseURL() + "/" + filePath.TrimStart('/');
             }
 
             String fullPath = filePath.Substring(_servicePath.ProjectBaseURL().Length).TrimStart('/');
