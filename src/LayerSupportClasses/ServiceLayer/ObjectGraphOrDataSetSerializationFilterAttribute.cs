@@ -20,7 +20,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 
         public override void OnActionExecuted(ActionExecutedContext context)
         {
-            if (context.Result is ObjectResult result && (result.StatusCode < 400 || result.StatusCode > 599))
+            if (context.Result is ObjectResult result && (result.StatusCode == null || result.StatusCode < 400 || result.StatusCode > 599))
             {
                 string requestPath = context.HttpContext.Request.Path.Value;
                 JsonSerializerSettings serializationSettings;

@@ -116,7 +116,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 
 				if (result == null)
 				{
-					techLogger.Error("Can't get Entity by Id. DataObject:{0} pk:{1}: url:{2}", _dataObjectFactory.GetType().Name, pks.SingleOrDefault(), Request.HttpContext.Request.GetEncodedUrl());
+					techLogger.Error("Can't get Entity by Id. DataObject:{0} pk:{1}: url:{2}", _dataObjectFactory.GetType().Name, string.Join(",", pks), Request.HttpContext.Request.GetEncodedUrl());
 					return NotFound();
 				}
 
@@ -342,6 +342,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 				objectToSave?.ObjectsDataSet.EnsureInitialized();
 				objectToSave?.ObjectsDataSet.ReconstructIndexes();
 
+				if (objectToSave == null) return BadRequest();
+
 				_extensions.OnRequestAction(new ApiExtensionResponseData { action = objectToSave.IsNew ? "CREATE" : "UPDATE", context = "BEFORE SAVE", data = "" });
 
 				var result = await _dataProvider.SaveAsync(objectToSave, null, include);
@@ -390,9 +392,12 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 				// This method will deserialize proper object instance, it will deal with polymorphism.
 				var objectToSave = _dataObjectFactory.DeserializeFromContainer(entityAsJson, _jsonSerializerSettings);
 
+				if (objectToSave == null) return BadRequest();
+
 				if (!objectToSave.IsNew && !objectToSave.IsDirty) { // Process was only via Api. We don't have to retrieve the object from database, deserialized object is enough, but we still need to do some clean up using objectsdataset
 
 					var objectFromDatabase = await _dataProvider.GetAsync(objectToSave);
+					if (objectFromDatabase == null) return NotFound();
 					objectFromDatabase.ObjectsDataSet.AddOrReplaceObject(objectToSave);
 					objectToSave = objectFromDatabase;
 				}

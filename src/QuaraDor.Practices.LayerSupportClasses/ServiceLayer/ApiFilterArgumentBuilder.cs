@@ -2,6 +2,7 @@ using QuaraDor.Practices.ExceptionHandling;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;
+using System.Globalization;
 
 namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer;
 
@@ -36,7 +37,7 @@ public class ApiFilterArgumentBuilder : IApiFilterArgumentBuilder
                     for (var j = 0; j < array.Length; j++)
                     {
                         var val = array.GetValue(j);
-                        apiFilterArgument.Values[j] = val != null ? val.ToString() : null;
+                        apiFilterArgument.Values[j] = val != null ? ToArgumentString(val) : null;
                     }
                 }
                 else
@@ -47,7 +48,7 @@ public class ApiFilterArgumentBuilder : IApiFilterArgumentBuilder
                         ? Nullable.GetUnderlyingType(objType).FullName
                         : objType.FullName;
 
-                    apiFilterArgument.Value = obj.ToString();
+                    apiFilterArgument.Value = ToArgumentString(obj);
                 }
             }
             else
@@ -109,7 +110,7 @@ public class ApiFilterArgumentBuilder : IApiFilterArgumentBuilder
                                 }
                                 else
                                 {
-                                    (deserializedArguments[i] as Array).SetValue(converter.ConvertFromString(argument.Values[j]), j);
+                                    (deserializedArguments[i] as Array).SetValue(FromArgumentString(converter, type, argument.Values[j]), j);
                                 }
                             }
                             catch (Exception ex)
@@ -129,7 +130,7 @@ public class ApiFilterArgumentBuilder : IApiFilterArgumentBuilder
                             }
                             else
                             {
-                                deserializedArguments[i] = converter.ConvertFromString(argument.Value);
+                                deserializedArguments[i] = FromArgumentString(converter, type, argument.Value);
                             }
                         }
                         catch (Exception ex)
@@ -147,6 +148,13 @@ public class ApiFilterArgumentBuilder : IApiFilterArgumentBuilder
 
         return deserializedArguments;
     }
+    // Dates and times travel in the round-trip form ("o"), which keeps their fractions of a second and their kind.
+    private static string ToArgumentString(object value) =>
+        value is DateTime dateTime ? dateTime.ToString("o") : value is DateTimeOffset dateTimeOffset ? dateTimeOffset.ToString("o") : value.ToString();
+
+    private static object FromArgumentString(TypeConverter converter, Type type, string value) =>
+        (Nullable.GetUnderlyingType(type) ?? type) == typeof(DateTime) ? DateTime.Parse(value, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind) : converter.ConvertFromString(value);
+
     private Type GetTypeFromString(string typeName, bool isNullable)
     {
         if (string.IsNullOrEmpty(typeName) || typeName.Contains(','))

@@ -13,7 +13,7 @@ public class ApiFilterArgumentBuilderTests
     public void ArgumentsComeBackTypedThroughJson()
     {
         var id = Guid.NewGuid();
-        var date = new DateTime(2024, 3, 1, 10, 30, 0);
+        var date = new DateTime(2024, 3, 1, 10, 30, 0, 125, DateTimeKind.Utc);
         object[] arguments = { 42, id, date, "text", new int?[] { 1, null, 3 }, null };
 
         var json = JsonConvert.SerializeObject(_builder.ConvertObjectArrayToApiFilterArguments(arguments));
@@ -21,7 +21,7 @@ public class ApiFilterArgumentBuilderTests
 
         Assert.Equal(42, result[0]);
         Assert.Equal(id, result[1]);
-        Assert.Equal(date, result[2]);
+        Assert.Equal((date, DateTimeKind.Utc), ((DateTime)result[2], ((DateTime)result[2]).Kind));
         Assert.Equal("text", result[3]);
         Assert.Equal(new int?[] { 1, null, 3 }, result[4]);
         Assert.Null(result[5]);

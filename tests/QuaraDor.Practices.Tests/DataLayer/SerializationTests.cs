@@ -1,3 +1,8 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using QuaraDor.Practices.LayerSupportClasses.ServiceLayer;
@@ -57,5 +62,19 @@ public class SerializationTests
         Assert.Equal(new[] { 1, 2 }, read.Orders.Select(o => o.Quantity).OrderBy(q => q));
         Assert.All(read.Orders, o => Assert.False(o.IsDirty));
 
+    }
+
+    [Fact]
+    public void SerializationFilterWritesThePlainValueAnActionReturns()
+    {
+        using var app = new SampleApp();
+        var http = new DefaultHttpContext();
+        http.Request.Path = "/dataset/api/customer/list";
+        // MVC wraps a plain return value in an ObjectResult with no status code.
+        var executed = new ActionExecutedContext(new ActionContext(http, new RouteData(), new ActionDescriptor()), new List<IFilterMetadata>(), null) { Result = new ObjectResult("ada") };
+
+        new ObjectGraphOrDataSetSerializationFilterAttribute(app.Scope()).OnActionExecuted(executed);
+
+        Assert.IsType<DataSetSerializationSettings>(Assert.IsType<JsonResult>(executed.Result).SerializerSettings);
     }
 }
