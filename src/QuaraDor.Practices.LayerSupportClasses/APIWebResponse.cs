@@ -42,7 +42,7 @@ namespace QuaraDor.Practices.Web.Remote {
         public GOServerException Exception {
             get {
                 GOServerException exception = null;
-                if (response.StatusCode != HttpStatusCode.OK) { 
+                if (response?.StatusCode != HttpStatusCode.OK) { 
                     try {
                         dynamic body = JsonConvert.DeserializeObject(Body);
                         string reason = (body.error.reason != null) ? body.error.reason.Value : string.Empty;
@@ -68,7 +68,7 @@ namespace QuaraDor.Practices.Web.Remote {
              return Status;
         }
         public int getStatusCode() {
-            return (int)StatusCode;
+            return (int)(StatusCode ?? 0);
         }
         public Stream getResponseStream() {
             return ResponseStream;

@@ -25,7 +25,7 @@ namespace QuaraDor.Practices.Web.Remote
         public string getToken(string loginUrl, string username, string password)
         {           
             string seperator = loginUrl.Contains("?") ? "&" : "?";
-            string authUrl = $"{loginUrl}{seperator}username={username}&password={password}";
+            string authUrl = $"{loginUrl}{seperator}username={HttpUtility.UrlEncode(username)}&password={HttpUtility.UrlEncode(password)}";
 
             try
             {
@@ -162,6 +162,10 @@ namespace QuaraDor.Practices.Web.Remote
                 {
                     wReturn = new APIWebResponse( wex.Response as HttpWebResponse, wex.Message);
                 }
+                else
+                {
+                    throw;
+                }
 
             }
             catch( Exception ex ) {
@@ -170,6 +174,7 @@ namespace QuaraDor.Practices.Web.Remote
 
                 Console.Out.WriteLine("Exception message: "+ ex.Message);
                 Console.Out.WriteLine("Exception stacktrace: "+ ex.StackTrace);
+                throw;
 
             }
 
@@ -182,7 +187,7 @@ namespace QuaraDor.Practices.Web.Remote
         {
             var madeURL = url;
 
-            queryParams = queryParams == null ? new Dictionary<string, string>() : queryParams;
+            queryParams = queryParams == null ? new Dictionary<string, string>() : new Dictionary<string, string>(queryParams);
           
             if (!string.IsNullOrEmpty(token))
             {
@@ -197,7 +202,7 @@ namespace QuaraDor.Practices.Web.Remote
 
             //Adding query params to the URL (get, list and count)
             if ( method != "POST" )
-                madeURL = madeURL + (madeURL.Contains("?") ? "&" : "?") + String.Join( "&", queryParams.Select( p => p.Key + "=" + p.Value ) );
+                madeURL = madeURL + (madeURL.Contains("?") ? "&" : "?") + String.Join( "&", queryParams.Select( p => HttpUtility.UrlEncode( p.Key ) + "=" + HttpUtility.UrlEncode( p.Value ) ) );
 
 
             //Preper HTTP request
@@ -223,7 +228,7 @@ namespace QuaraDor.Practices.Web.Remote
                 {
                     foreach ( KeyValuePair<string, string> param in queryParams )
                     {
-                        byte[] _data = UTF8Encoding.UTF8.GetBytes( "&" +param.Key + "=" + param.Value );
+                        byte[] _data = UTF8Encoding.UTF8.GetBytes( "&" + HttpUtility.UrlEncode( param.Key ) + "=" + HttpUtility.UrlEncode( param.Value ) );
 
                         streamWriter.Write( _data, 0, _data.Length );
                     }

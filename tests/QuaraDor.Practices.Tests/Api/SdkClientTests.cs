@@ -113,29 +113,37 @@ public class SdkClientTests
     {
         await using var server = await LoopbackAsync(app =>
         {
-            app.MapPost("/login", (string username, string password) => password == "secret" ? Results.Json("token-" + username) : Error("denied", 401));
+            app.MapPost("/login", (string username, string password) => password == "se&c+et" ? Results.Json("token-" + username) : Error("denied", 401));
             app.MapPost("/customer", async (HttpRequest request) =>
             {
                 var form = await request.ReadFormAsync();
                 return Results.Text($"{form["entity"]} {form["_user_token"]}");
             });
-            app.MapDelete("/customer/{id}", (string id, HttpRequest request) => Results.Text($"{id} {request.Query["_user_token"]}"));
+            app.MapDelete("/customer/{id}", (string id, HttpRequest request) => Results.Text($"{id} {request.Query["_user_token"]} {request.Query["reason"]}"));
             app.MapGet("/customer/byid/{id}", () => Error("conflict", 409));
         });
         var url = server.Urls.First() + "/customer/";
         var api = new APIWebRequest();
 
         using var posted = APIWebRequest.Post(url, "{\"Name\":\"ada & bob\"}", "t1");
-        using var deleted = APIWebRequest.Delete(url + "7", "t2");
+        var query = new Dictionary<string, string> { ["reason"] = "late" };
+        using var deleted = APIWebRequest.Delete(url + "7", "t2", query);
+        using var deletedAgain = APIWebRequest.Delete(url + "7", "t2", query);
         using var deletedById = api.ProcessAPIWebRequest(url, APIWebRequest.TypeCall.Delete, "8", "t3");
         var failed = Assert.Throws<GOServerException>(() => api.ProcessAPIWebRequest(url, APIWebRequest.TypeCall.Get, "9", null));
         var denied = Assert.Throws<GOServerException>(() => api.getToken(server.Urls.First() + "/login", "ada", "guess"));
         var refused = Assert.Throws<WebException>(() => APIWebRequest.Get(url + "byid/9", null));
         using var refusedResponse = new APIWebResponse((HttpWebResponse)refused.Response);
+        // A failure that is no HTTP answer reaches the caller.
+        Assert.Throws<WebException>(() => api.ProcessAPIWebRequest("http://127.0.0.1:1/customer/", APIWebRequest.TypeCall.Get, "9", null));
+        Assert.Throws<UriFormatException>(() => api.ProcessAPIWebRequest("no url/", APIWebRequest.TypeCall.Get, "9", null));
+        using var noResponse = new APIWebResponse(null, "connection refused");
 
-        Assert.Equal("token-ada", api.getToken(server.Urls.First() + "/login", "ada", "secret"));
+        Assert.Equal("token-ada", api.getToken(server.Urls.First() + "/login", "ada", "se&c+et"));
         Assert.Equal("{\"Name\":\"ada & bob\"} t1", posted.Body);
-        Assert.Equal(("7 t2", "8 t3"), (deleted.Body, deletedById.Body));
+        Assert.Equal(("7 t2 late", "7 t2 late", "8 t3 "), (deleted.Body, deletedAgain.Body, deletedById.Body));
+        Assert.Single(query);
+        Assert.Equal((null, 0, "connection refused"), (noResponse.Exception, noResponse.getStatusCode(), noResponse.getContent()));
         Assert.Equal(("conflict", "conflict!", 409), (failed.Reason, failed.Message, failed.HttpResponseCode));
         Assert.Equal(("denied", 401), (denied.Reason, denied.HttpResponseCode));
         Assert.Equal(("conflict", "conflict!", 409), (refusedResponse.Exception.Reason, refusedResponse.Exception.Message, refusedResponse.Exception.HttpResponseCode));
