@@ -149,8 +149,12 @@ public class SamlConnectMiddlewareTests
         var (response, error) = await SignIn(Metadata(FullIdp(signed: true)), "HTTP_REDIRECT");
 
         Assert.Null(error);
-        var (_, query) = Redirected(response);
+        var (location, query) = Redirected(response);
         Assert.Equal("http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", query["SigAlg"]);
+        // The binding's signature of the query string as sent, from SAMLRequest up to Signature.
+        var url = location.OriginalString;
+        var signedQuery = url[url.IndexOf("SAMLRequest=")..url.IndexOf("&Signature=")];
+        Assert.True(SpCert.GetRSAPublicKey().VerifyData(System.Text.Encoding.UTF8.GetBytes(signedQuery), Convert.FromBase64String(query["Signature"]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         var doc = Inflate(query["SAMLRequest"]);
         AssertAuthnRequest(doc, Redirect);
 

@@ -15,7 +15,7 @@ namespace QuaraDor.Security.SAML20.Tools
 {
     class Utils
     {
-        internal static Regex stringReplace = new Regex("[^a-zA-Z0-9 -.]");
+        internal static Regex stringReplace = new Regex("[^a-zA-Z0-9 .-]");
         public static byte[] GetBytesFromPEM(string pemString, string section)
         {
             var header = String.Format("-----BEGIN {0}-----", section);

@@ -1,7 +1,9 @@
 using QuaraDor.Security.SAML20.Tools;
 using System;
 using AuthLib.Security.Saml20;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Web;
 
 namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.SAML20
@@ -22,6 +24,11 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.SAML20
         /// Gets the signing algorithm used to sign the SAML request. If the value is empty, the request is not signed.
         /// </summary>
         public string SigAlg { get; }
+
+        /// <summary>
+        /// The HTTP Redirect binding's signature of the query string "SAMLRequest=...&amp;SigAlg=..." (empty when the request is not signed).
+        /// </summary>
+        private readonly string signature = "";
 
         /// <summary>
         /// Instantiates a new SAML 2.0 protocol request.
@@ -53,6 +60,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.SAML20
                     Tuple<string, string> tmp = Utils.SerializeSignedDeflate64(Request, config.SigningCert);
                     SAMLRequest = tmp.Item1;
                     SigAlg = tmp.Item2;
+                    var signedQuery = Encoding.UTF8.GetBytes("SAMLRequest=" + HttpUtility.UrlEncode(SAMLRequest) + "&SigAlg=" + HttpUtility.UrlEncode(SigAlg));
+                    signature = Convert.ToBase64String(config.SigningCert.GetRSAPrivateKey().SignData(signedQuery, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
                 }
                 else
                 {
@@ -99,7 +108,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.SAML20
         {
             var p = samlEndpoint.Contains("?") ? "&" : "?";
             return SigAlg.Length > 0
-                ? samlEndpoint + p + "SAMLRequest=" + HttpUtility.UrlEncode(SAMLRequest) + "&SigAlg=" + HttpUtility.UrlEncode(SigAlg)
+                ? samlEndpoint + p + "SAMLRequest=" + HttpUtility.UrlEncode(SAMLRequest) + "&SigAlg=" + HttpUtility.UrlEncode(SigAlg) + (signature.Length > 0 ? "&Signature=" + HttpUtility.UrlEncode(signature) : "")
                 : samlEndpoint + p + "SAMLRequest=" + HttpUtility.UrlEncode(SAMLRequest);
         }
     }

@@ -52,8 +52,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.OAuth
             {
                 ClientId = OAuthSection["ClientId"],
                 RedirectUri = OAuthSection["RedirectUri"],
-                ResponseType = OAuthSection["ResponseType"],
-                Scope = OAuthSection["Scope"]
+                ResponseType = OAuthSection["ResponseType"] ?? "code",
+                Scope = OAuthSection["Scope"] ?? "openid profile email"
             };
 
             var discoveryUri = OAuthSection["OpenIdConfigurationUrl"];
