@@ -493,6 +493,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 				}
 
 				var objectFromDatabase = await _dataProvider.GetAsync(objectToDelete, null, null, null, null, true);
+				if (objectFromDatabase == null) return NotFound();
 
 				var provider = _entityDataProvider.GetDataProviderForEntity(objectFromDatabase);
 

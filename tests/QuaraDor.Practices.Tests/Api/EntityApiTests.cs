@@ -52,13 +52,14 @@ public class EntityApiTests
         var id = (string)created["Id"];
         var updated = JObject.Parse(await (await example.PostAsync("api/customer", $"{{\"Id\":\"{id}\",\"Name\":\"ada lovelace\"}}")).Content.ReadAsStringAsync());
         var deleted = await example.Client.DeleteAsync($"dataset/api/customer/{id}");
+        var deletedAgain = await example.Client.DeleteAsync($"api/customer/{id}");
 
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         Assert.Equal("Invalid or missing CSRF token.", (string)JObject.Parse(await refused.Content.ReadAsStringAsync())["title"]);
         Assert.Equal(("ada", "ada lovelace"), ((string)created["Name"], (string)updated["Name"]));
-        Assert.Equal(HttpStatusCode.NoContent, deleted.StatusCode);
+        Assert.Equal((HttpStatusCode.NoContent, HttpStatusCode.NotFound), (deleted.StatusCode, deletedAgain.StatusCode));
         Assert.Equal("0", await example.Client.GetStringAsync("api/customer/count"));
-        Assert.Equal(new[] { "CREATE BEFORE SAVE", "UPDATE BEFORE SAVE", "DELETE BEFORE_DATA_DELETE" },
+        Assert.Equal(new[] { "CREATE BEFORE SAVE", "UPDATE BEFORE SAVE", "DELETE BEFORE_DATA_DELETE", "DELETE BEFORE_DATA_DELETE" },
             example.Entity.Events.Where(e => !e.Contains("JSON") && !e.StartsWith("COUNT")));
     }
 
