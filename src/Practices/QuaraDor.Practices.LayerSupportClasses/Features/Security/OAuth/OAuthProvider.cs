@@ -67,8 +67,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.OAuth
                 using var client = new HttpClient();
                 var response = await client.GetStringAsync(discoveryUri);
                 var config = JsonConvert.DeserializeObject<OpenIdConnectConfiguration>(response);
-                _authorityConfiguration.AuthorizationEndpoint = config.AuthorizationEndpoint;
-                _authorityConfiguration.TokenEndpoint = config.TokenEndpoint;
+                _authorityConfiguration.AuthorizationEndpoint ??= config.AuthorizationEndpoint;
+                _authorityConfiguration.TokenEndpoint ??= config.TokenEndpoint;
             }
             _initialized = true;
             return this._authorityConfiguration;
