@@ -22,19 +22,25 @@ public class DocumentProcessor : IDocumentProcessor
 	public void SearchAndReplaceAndSaveAs(string fullPathFileIn, DocumentParameters documentParameters, string fullPathFileoutput)
 	{
 		string tempDocxFile = Path.GetTempFileName();
-		File.Copy(fullPathFileIn, tempDocxFile, true);
-
-		using (FileStream fileStream = new FileStream(tempDocxFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+		try
 		{
-			using (WordprocessingDocument doc = WordprocessingDocument.Open(fileStream, true))
+			File.Copy(fullPathFileIn, tempDocxFile, true);
+
+			using (FileStream fileStream = new FileStream(tempDocxFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
 			{
-				SearchAndReplace(doc, documentParameters);
+				using (WordprocessingDocument doc = WordprocessingDocument.Open(fileStream, true))
+				{
+					SearchAndReplace(doc, documentParameters);
 
+				}
 			}
-		}
 
-		File.Copy(tempDocxFile, fullPathFileoutput, true);
-		File.Delete(tempDocxFile);
+			File.Copy(tempDocxFile, fullPathFileoutput, true);
+		}
+		finally
+		{
+			File.Delete(tempDocxFile);
+		}
 	}
 
 	public void SearchAndReplaceAndSave(string fullPathFileIn, DocumentParameters documentParameters)
@@ -120,8 +126,8 @@ public class DocumentProcessor : IDocumentProcessor
 		int startIndex = text.IndexOf(pattern);
 		if (startIndex != -1) return new PatternMatchResult(PatternMatchStatus.FullyFound, startIndex);
 
-		// Check for partial match at the end
-		for (int i = 1; i <= pattern.Length; i++)
+		// Check for partial match at the end, the longest first (the placeholder starts as early as the run's end allows)
+		for (int i = pattern.Length; i >= 1; i--)
 		{
 			string partialPattern = pattern.Substring(0, i);
 			startIndex = text.LastIndexOf(partialPattern);
@@ -220,6 +226,7 @@ public class DocumentProcessor : IDocumentProcessor
 		for (int i = startRunIndex + 1; i < runs.Count; i++)
 		{
 			string runText = runs[i].InnerText;
+			if (runText.Length == 0) continue; // a run without text holds no part of the pattern
 			var runResult = CheckPatternInText(runText, remainingPattern);
 			if (runResult.Status == PatternMatchStatus.PartiallyFound)
 			{

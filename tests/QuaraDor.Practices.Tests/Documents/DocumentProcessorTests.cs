@@ -107,12 +107,14 @@ public class DocumentProcessorTests : IDisposable
     [InlineData("a {A} b {A}|{B}", "a 1 b 1{B}")]
     [InlineData("Set {|x {A}", "Set {x 1")]
     [InlineData("{A} and {A|}", "1 and 1")]
+    [InlineData("x [[|B]] y", "x 2 y")]
+    [InlineData("{||A}", "1")]
     public void FillsStreamIntoNewStreamWhereverWordSplitsRuns(string runs, string expected)
     {
         using var input = Docx(runs);
         using var output = new MemoryStream();
 
-        new DocumentProcessor(null).SearchAndReplaceAndSaveAs(input, new DocumentParameters().WithParam("A", "1"), output);
+        new DocumentProcessor(null).SearchAndReplaceAndSaveAs(input, new DocumentParameters().WithParam("A", "1").WithParamRaw("[[B]]", "2"), output);
 
         Assert.Equal(new[] { expected }, Paragraphs(output));
         Assert.Equal(new[] { runs.Replace("|", "") }, Paragraphs(input));
