@@ -85,6 +85,7 @@ public class CsvTests
     [InlineData(new[] { 1, 3 }, new[] { "a", "c" }, "a;;c")]
     [InlineData(new[] { 2 }, new[] { "b" }, ";b")]
     [InlineData(new[] { 1, 2, 3 }, new[] { "x;y", "q\"t", null }, "\"x;y\";\"q\"\"t\";")]
+    [InlineData(new[] { 1, 2 }, new[] { "line 1\r\nline 2", "b" }, "\"line 1\r\nline 2\";b")]
     public void WriterPutsValuesInTheirColumnsAndQuotesWhenNeeded(int[] columns, string[] values, string expected)
     {
         var stream = new MemoryStream();

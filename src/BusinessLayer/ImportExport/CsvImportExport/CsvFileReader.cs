@@ -34,7 +34,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.CsvI
         public bool ReadRow(DataRow row)
         {
             string line = ReadLine();
-            if (string.IsNullOrEmpty(line))
+            if (line == null)
             {
                 return false;
             }

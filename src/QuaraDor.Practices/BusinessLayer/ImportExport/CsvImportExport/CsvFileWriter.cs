@@ -39,11 +39,11 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.CsvI
                     currentIndex++;
                 }
 
-                // The "CsvSeparator" character (e.g. ',') 
-                // within a column value must be wrapped
-                // with quotes.
+                // The "CsvSeparator" character (e.g. ','), a quote
+                // or a line break within a column value must be
+                // wrapped with quotes.
                 object cell = val.Value ?? "";
-                if (cell.ToString().IndexOfAny(new[] { '"', RowSeparator }) != -1)
+                if (cell.ToString().IndexOfAny(new[] { '"', RowSeparator, '\r', '\n' }) != -1)
                     builder.AppendFormat("\"{0}\"", cell.ToString().Replace("\"", "\"\""));
                 else
                     builder.Append(cell.ToString());
