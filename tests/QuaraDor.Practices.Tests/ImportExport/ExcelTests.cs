@@ -171,6 +171,22 @@ public sealed class ExcelTests : IDisposable
     }
 
     [Fact]
+    public void EmptySheetHasNoColumnsAndAnEmptyRowTemplate()
+    {
+        var stream = new MemoryStream();
+        using (var workbook = new XLWorkbook())
+        {
+            workbook.AddWorksheet("Empty");
+            workbook.SaveAs(stream);
+        }
+        stream.Position = 0;
+
+        using var reader = new ExcelReader(stream, "empty.xlsx", 1);
+        Assert.Equal((0, 0), (reader.LinesCount, reader.ColumnCount));
+        Assert.Empty(reader.AutoCreateRowTemplate(1).ColumnNumbers);
+    }
+
+    [Fact]
     public void ReaderRefusesAnUnsupportedExtension()
     {
         string path = Path.Combine(_dir, "data.csv");

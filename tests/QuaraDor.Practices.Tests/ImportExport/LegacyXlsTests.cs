@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using ClosedXML.Excel;
 using QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport;
 using QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.MicrosoftExcelImportExport;
@@ -58,6 +59,19 @@ public class LegacyXlsTests : IClassFixture<LegacyWorkbook>
         using var fromStream = new ExcelReader(stream, "upload.xls", 1);
         Assert.Equal((2, 3), (fromStream.LinesCount, fromStream.ColumnCount));
         Assert.Equal("Pen", fromStream.GetCellStringValue(2, 1));
+    }
+
+    // An upload that cannot seek (here a decompressing stream) is copied before it is saved for the converter.
+    [Fact]
+    public void LegacyWorkbookIsReadFromAStreamThatCannotSeek()
+    {
+        var packed = new MemoryStream();
+        using (var zip = new GZipStream(packed, CompressionMode.Compress, true))
+            zip.Write(File.ReadAllBytes(_book.Xls));
+        packed.Position = 0;
+
+        using var reader = new ExcelReader(new GZipStream(packed, CompressionMode.Decompress), "upload.xls", 1);
+        Assert.Equal("Pen", reader.GetCellStringValue(2, 1));
     }
 
     [Fact]

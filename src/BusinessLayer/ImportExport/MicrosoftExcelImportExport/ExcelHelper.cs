@@ -29,7 +29,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
             myProcessStartInfo.CreateNoWindow = true;
             myProcessStartInfo.WindowStyle = ProcessWindowStyle.Normal;
 
-            Process myProcess = new Process();
+            using Process myProcess = new Process();
             myProcess.StartInfo = myProcessStartInfo;
             myProcess.Start();
             myProcess.WaitForExit(exportExcelTimeOut);

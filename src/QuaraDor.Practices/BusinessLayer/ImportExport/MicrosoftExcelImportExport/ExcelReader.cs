@@ -50,6 +50,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
             {
                 MemoryStream stream2 = new MemoryStream();
                 stream.CopyTo(stream2);
+                stream2.Position = 0;
                 stream = stream2;
             }
 
@@ -61,6 +62,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
             {
                 string temp = SaveStreamToFile(stream, fileName);
                 usablefileName = ExcelHelper.ConvertExcelToOpenXML(temp);
+                System.IO.File.Delete(temp);
                 convertedFileName = usablefileName;
                 string res = OpenWorkbook(usablefileName);
                 System.IO.File.Delete(usablefileName);
@@ -177,7 +179,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
         {
             get
             {
-                 return CurrentWorksheet.LastColumnUsed().ColumnNumber();
+                 return (CurrentWorksheet.LastColumnUsed() != null) ? CurrentWorksheet.LastColumnUsed().ColumnNumber() : 0;
 
             }
         }
