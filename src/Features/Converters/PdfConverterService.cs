@@ -18,7 +18,7 @@ public class PdfConverterService : IPdfConverterService
             PrintBackground = true,
         };
 
-        Stream pdfStream = await page.PdfStreamAsync(pdfOptions);
+        await using Stream pdfStream = await page.PdfStreamAsync(pdfOptions);
         using var memoryStream = new MemoryStream();
         await pdfStream.CopyToAsync(memoryStream);
         return memoryStream.ToArray();
