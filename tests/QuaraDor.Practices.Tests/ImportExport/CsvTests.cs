@@ -51,6 +51,7 @@ public class CsvTests
     [InlineData("a;;c", new[] { "a", "", "c" })]
     [InlineData("\"x;y\";z", new[] { "x;y", "z" })]
     [InlineData("\"say \"\"hi\"\"\";\"\"\"\"", new[] { "say \"hi\"", "\"" })]
+    [InlineData("\"line 1\nline 2\";b", new[] { "line 1\nline 2", "b" })]
     public void ReaderSplitsALineIntoColumnsFromOne(string line, string[] expected)
     {
         using var reader = new CsvFileReader(new MemoryStream(Encoding.UTF8.GetBytes(line + "\n")));

@@ -67,6 +67,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.CsvI
                             }
                         }
                         pos++;
+                        // A quoted value goes on over a line break
+                        if (pos >= line.Length && !EndOfStream)
+                            line += "\n" + ReadLine();
                     }
                     value = line.Substring(start, pos - start);
                     value = value.Replace("\"\"", "\"");
