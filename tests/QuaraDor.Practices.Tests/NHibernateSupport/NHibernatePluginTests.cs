@@ -66,7 +66,7 @@ public class NHibernatePluginTests : IClassFixture<PostgresFixture>
         Assert.DoesNotContain("CALL STACK", log);
     }
 
-    // The PARAMETERS lines; the entity state lines show values at every level.
+    // The PARAMETERS lines, and every other line that shows the entity's values.
     [Theory]
     [InlineData("Never", false, false)]
     [InlineData("OnErrorsOnly", false, false)]
@@ -80,6 +80,8 @@ public class NHibernatePluginTests : IClassFixture<PostgresFixture>
         Assert.Equal(onSave, log.Contains("PARAMETERS (SAVE, 2): @Name = 'Early' [Type: String], @Starts = '07:00:00'"));
         Assert.Equal(onLoadAndSql, log.Contains("PARAMETERS (LOAD, 2): @Name = 'Early'"));
         Assert.Equal(onLoadAndSql, log.Contains("SQL PARAMETERS: 3 parameter placeholders"));
+        Assert.Equal(onSave, log.Contains("Early"));
+        Assert.Equal(onLoadAndSql, log.Contains("LOAD_STATE"));
     }
 
     [Theory]

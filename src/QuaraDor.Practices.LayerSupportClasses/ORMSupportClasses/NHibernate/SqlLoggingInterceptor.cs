@@ -238,7 +238,7 @@ namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
                     LogThreadDetails(opId);
                     LogSessionDetails(_currentSession, opId, "SAVE");
                     LogEntityDetails(entity, id, opId, "SAVE");
-                    LogEntityState(state, propertyNames, types, opId, "SAVE_STATE");
+                    if (ShouldLogValues("SAVE")) LogEntityState(state, propertyNames, types, opId, "SAVE_STATE");
                     LogParametersIfConfigured(state, propertyNames, types, opId, "SAVE");
                     LogEntityMetadata(entity, opId);
                     LogCallStack(opId, "OnSave", 3);
@@ -249,7 +249,7 @@ namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
                         var stateString = FormatParametersForError(state, propertyNames, types);
                         var expectedSql = GenerateExpectedSql("INSERT", entity.GetType().Name, propertyNames);
                         Logger.Debug($"🔍 [{opId}] SAVE - Expected SQL: '{expectedSql}'");
-                        Logger.Debug($"🔍 [{opId}] SAVE - Parameters: {stateString}");
+                        if (ShouldLogValues("SAVE")) Logger.Debug($"🔍 [{opId}] SAVE - Parameters: {stateString}");
                     }
                 }
                 
@@ -294,7 +294,7 @@ namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
                     LogThreadDetails(opId);
                     LogSessionDetails(_currentSession, opId, "LOAD");
                     LogEntityDetails(entity, id, opId, "LOAD");
-                    LogEntityState(state, propertyNames, types, opId, "LOAD_STATE");
+                    if (ShouldLogValues("LOAD")) LogEntityState(state, propertyNames, types, opId, "LOAD_STATE");
                     LogParametersIfConfigured(state, propertyNames, types, opId, "LOAD");
                     LogEntityMetadata(entity, opId);
                     LogCallStack(opId, "OnLoad", 3);
@@ -340,7 +340,7 @@ namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
                     LogThreadDetails(opId);
                     LogSessionDetails(_currentSession, opId, "DELETE");
                     LogEntityDetails(entity, id, opId, "DELETE");
-                    LogEntityState(state, propertyNames, types, opId, "DELETE_STATE");
+                    if (ShouldLogValues("DELETE")) LogEntityState(state, propertyNames, types, opId, "DELETE_STATE");
                     LogParametersIfConfigured(state, propertyNames, types, opId, "DELETE");
                     LogEntityMetadata(entity, opId);
                     LogCallStack(opId, "OnDelete", 3);
@@ -386,10 +386,10 @@ namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
                     LogThreadDetails(opId);
                     LogSessionDetails(_currentSession, opId, "UPDATE");
                     LogEntityDetails(entity, id, opId, "UPDATE");
-                    LogEntityState(currentState, propertyNames, types, opId, "CURRENT_STATE");
-                    LogEntityState(previousState, propertyNames, types, opId, "PREVIOUS_STATE");
+                    if (ShouldLogValues("UPDATE")) LogEntityState(currentState, propertyNames, types, opId, "CURRENT_STATE");
+                    if (ShouldLogValues("UPDATE")) LogEntityState(previousState, propertyNames, types, opId, "PREVIOUS_STATE");
                     LogParametersIfConfigured(currentState, propertyNames, types, opId, "UPDATE");
-                    LogStateChanges(previousState, currentState, propertyNames, opId);
+                    if (ShouldLogValues("UPDATE")) LogStateChanges(previousState, currentState, propertyNames, opId);
                     LogEntityMetadata(entity, opId);
                     LogCallStack(opId, "OnFlushDirty", 3);
                 }
@@ -669,7 +669,7 @@ namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
                 bool isProxy = IsNHibernateProxy(entity);
                 
                 Logger.Debug($"📦 [{opId}] ENTITY ({operation}): {entityType.Name}(Id:{id ?? "NULL"}, Hash:0x{entity.GetHashCode():X8}, Proxy:{isProxy})");
-                LogEntityProperties(entity, opId);
+                if (ShouldLogValues(operation)) LogEntityProperties(entity, opId);
             }
             catch (Exception ex)
             {
@@ -1518,6 +1518,17 @@ namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
             {
                 return $"SQL parsing error: {ex.Message}";
             }
+        }
+
+        /// <summary>
+        /// Whether the entity's values may be logged for the operation: the choice that LogParametersIfConfigured makes
+        /// for its PARAMETERS line, so that ParameterVerbosity governs the state, property and change lines too.
+        /// </summary>
+        private bool ShouldLogValues(string operation)
+        {
+            return ParameterVerbosity == ParameterLoggingVerbosity.Always ||
+                   (ParameterVerbosity == ParameterLoggingVerbosity.EntityOperations &&
+                    (operation == "SAVE" || operation == "UPDATE" || operation == "DELETE"));
         }
 
         private void LogParametersIfConfigured(object[] state, string[] propertyNames, NHibernate.Type.IType[] types, int opId, string operation)
