@@ -39,7 +39,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
         private Dictionary<string, TransactionParticipant> _participants = new Dictionary<string, TransactionParticipant>();
 
         //transaction trace
-        private List<string> _trace;
+        private List<string> _trace = new List<string>();
 
         bool _transactionIsCompleting;
 
@@ -202,7 +202,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                         else
                         {
                             adapter.Rollback();
-                            _Parameters = null;
+                            await ResetAsync(EnumTransactionResult.Rollback);
                             throw new GOServerException("badTransaction", "Attempt to start a new transaction / or out-of-transaction (on same thread) " +
                                 "before last transaction was committed or rolled back");
                         }
@@ -422,16 +422,23 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                 var adapter = DataAccessAdapter;
                 if (adapter == null)
                 {
-                    //no transaction in progress
+                    //no transaction in progress; the exception of a commit that failed still goes back to the caller
+                    if (exception != null)
+                        throw exception;
                     return;
                 }
 
                 if (!adapter.IsTransactionInProgress || _Parameters.ContainsKey("TransactionCommitLockedOut"))
                 {
                     //This transaction has already been rolled back by an enclosing 
-                    //rollback attempt, or is locked out
+                    //rollback attempt, or is locked out; a commit that failed once the
+                    //transaction had ended still ends it here, and the exception goes back to the caller
 
                     TraceLog("Rollback locked out (TransactionCommitLockedOut), returning without doing anything");
+                    if (_transactionIsCompleting && !adapter.IsTransactionInProgress)
+                        await ResetAsync(EnumTransactionResult.Rollback);
+                    if (exception != null)
+                        throw exception;
                     return;
                 }
 

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using QuaraDor.Practices.ExceptionHandling;
 using QuaraDor.Practices.LayerSupportClasses.DataLayer;
+using QuaraDor.Practices.Logging;
 using QuaraDor.Practices.ORMSupportClasses;
 using Sample.Data.DataObjects;
 using Xunit;
@@ -29,6 +30,21 @@ public class TransactionTests : IDisposable
         public Task OnAfterSaveAsync(IDataObject entity, P parameters, Exception exception) => Note("AfterSave");
         public Task OnBeforeDeleteAsync(IDataObject entity, P parameters) => Note("BeforeDelete");
         public Task OnAfterDeleteAsync(IDataObject entity, P parameters, Exception exception) => Note("AfterDelete");
+    }
+
+    /// <summary>A database transaction whose commit fails once the transaction has ended, as on a lost connection.</summary>
+    private sealed class LostCommit : IDataTransactionAdapter
+    {
+        public bool IsTransactionInProgress { get; private set; }
+        public string TransactionName => "lost";
+        public void StartTransaction(System.Data.IsolationLevel isolationLevel, string name) => IsTransactionInProgress = true;
+        public void Rollback() => IsTransactionInProgress = false;
+
+        public void Commit()
+        {
+            IsTransactionInProgress = false;
+            throw new InvalidOperationException("connection lost");
+        }
     }
 
     private readonly Audit _audit = new();
@@ -98,12 +114,46 @@ public class TransactionTests : IDisposable
     [Fact]
     public async Task NewParametersWhileATransactionIsInProgressRaiseBadTransaction()
     {
-        await _transaction.JoinAsync("work");
+        var commits = 0;
+        await _transaction.JoinAsync("work", onBeforeCommit: () => commits++);
         await SaveCustomerAsync("ada");
 
         var ex = await Assert.ThrowsAsync<GOServerException>(() => SaveCustomerAsync("bob", new Dictionary<string, object> { ["other"] = 1 }));
 
         Assert.Equal("badTransaction", ex.Reason);
         Assert.Empty(_app.Stored<CustomerDataObject>());
+        Assert.Equal("Rollback", _audit.Log.Last());
+        // The next transaction runs none of the rolled back one's callbacks.
+        await SaveCustomerAsync("carl");
+        Assert.Equal(0, commits);
+        Assert.Equal("carl", Assert.Single(_app.Stored<CustomerDataObject>()).Name);
+    }
+
+    [Fact]
+    public async Task AnotherScopesProviderJoinsTheTransactionOfTheParametersItIsGiven()
+    {
+        var parameters = await _transaction.JoinAsync("outer");
+        var other = _app.Scope();
+        var customer = other.GetRequiredService<CustomerDataObject>();
+        customer.Name = "ada";
+
+        await SampleApp.Provider<CustomerDataObject>(other).SaveAsync(customer, parameters: parameters);
+
+        Assert.Empty(_app.Stored<CustomerDataObject>());
+        await _transaction.LeaveAsync();
+        Assert.Equal("ada", Assert.Single(_app.Stored<CustomerDataObject>()).Name);
+    }
+
+    [Fact]
+    public async Task ACommitThatFailsOnceTheTransactionEndedRaisesAndTheNextJoinStartsAnother()
+    {
+        var transaction = new DatabaseTransaction(_request, _request.GetRequiredService<ILogEngine>(), new LostCommit());
+        await transaction.JoinAsync("first");
+
+        Assert.Equal("connection lost", (await Assert.ThrowsAsync<InvalidOperationException>(() => transaction.LeaveAsync())).Message);
+
+        await transaction.JoinAsync("second");
+        Assert.True(transaction.IsTransactionInProgress);
+        Assert.Equal(new[] { "Started", "BeforeCommit", "Rollback", "Started" }, _audit.Log);
     }
 }
