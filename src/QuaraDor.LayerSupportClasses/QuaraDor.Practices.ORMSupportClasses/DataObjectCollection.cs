@@ -79,10 +79,10 @@ namespace QuaraDor.Practices.ORMSupportClasses
                     this.ObjectsDataSet = collection.First().ObjectsDataSet;
                 }
             }
-            // Loop through any elements in this collection and ensure that they are given the same ObjectsDataset.
+            // Loop through any elements in this collection and ensure that they are given the same ObjectsDataset, if there is one.
             foreach (var item in this)
             {
-                ObjectsDataSet.AddOrReplaceObject(item);
+                ObjectsDataSet?.AddOrReplaceObject(item);
             }
         }
 
@@ -112,14 +112,14 @@ namespace QuaraDor.Practices.ORMSupportClasses
                     foreach(var newItemObject in e.NewItems)
                     {
                         var newItem = newItemObject;
-                        this.ObjectsDataSet.AddOrReplaceObject(newItem as IDataObject);
+                        this.ObjectsDataSet?.AddOrReplaceObject(newItem as IDataObject);
                     }
                     break;
 
                 case NotifyCollectionChangedAction.Remove:
                     foreach (var oldItemObject in e.OldItems)
                     {
-                        this.ObjectsDataSet.RemoveObject(oldItemObject as IDataObject);
+                        this.ObjectsDataSet?.RemoveObject(oldItemObject as IDataObject);
                     }
                     break;
                 default:

@@ -140,6 +140,16 @@ namespace QuaraDor.Practices.ORMSupportClasses
                     // We have a graph on our hands...
                     // Remove every object of the graph
                     var toRemove = obj.ObjectsDataSet.GetAllObjects().ToArray();
+                    if (obj.ObjectsDataSet == _underlying)
+                    {
+                        // Held in this dataset alongside other objects: the graph is the objects linked to it by references
+                        var graph = new List<IDataObject> { obj };
+                        for (int i = 0; i < graph.Count; i++)
+                        {
+                            graph.AddRange(toRemove.Where(o => !graph.Contains(o) && (o.HasUpstreamReferenceTo(graph[i]) || graph[i].HasUpstreamReferenceTo(o))).ToList());
+                        }
+                        toRemove = graph.ToArray();
+                    }
                     foreach (var o in toRemove)
                     {
                         RemoveSingle(o);

@@ -180,9 +180,10 @@ public class ObjectModelTests : IDisposable
         Assert.Null(copy.ObjectsDataSet);
 
         dataset.AddGraphReference(ada);
+        var bob = dataset.AddGraphReference(CustomerWithOrder("bob"));
         Assert.True(dataset.ContainsReference(order));
         dataset.RemoveGraph(ada);
-        Assert.Empty(dataset.All());
+        Assert.Equal(new IDataObject[] { bob, bob.Orders.Single() }, dataset.All());
         Assert.Null(order.ObjectsDataSet);
     }
 
@@ -204,5 +205,20 @@ public class ObjectModelTests : IDisposable
 
         Assert.Equal(new[] { 4 }, orders.Select(o => o.Quantity));
         Assert.Equal(new[] { 4 }, set.GetAllObjects().Cast<OrderDataObject>().Select(o => o.Quantity));
+    }
+
+    [Fact]
+    public void ACollectionWithoutDataSetTakesAndGivesBackObjectsWithoutOne()
+    {
+        var order = New<OrderDataObject>();
+
+        var fromList = new DataObjectCollection<OrderDataObject>(new List<OrderDataObject> { order });
+        var added = new DataObjectCollection<OrderDataObject> { order };
+        added.Remove(order);
+
+        Assert.Null(fromList.ObjectsDataSet);
+        Assert.Same(order, fromList.Single());
+        Assert.Empty(added);
+        Assert.Null(order.ObjectsDataSet);
     }
 }
