@@ -49,13 +49,14 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer.DataProviders
 
         public static string DownloadFile(string remoteUri, Microsoft.AspNetCore.Http.HttpContext context, string extension = ".ttl")
         {
-            System.Net.WebClient client = new System.Net.WebClient();
+            using System.Net.WebClient client = new System.Net.WebClient();
 
 
             //The remote API may need to know what site is doing the request - otherwise you may see CORS errors if the
             //remote API checks the Origin header. Because we're doing a server side request, the Origin header is not set automatically
-            var uri = new Uri(context.Request.Headers["Referer"].ToString());
-            client.Headers["Origin"] = uri.Scheme + "://" + uri.Host;
+            //(a request without a Referer, or with a relative one, names no site: then no Origin is sent)
+            if (Uri.TryCreate(context.Request.Headers["Referer"].ToString(), UriKind.Absolute, out var uri) && !uri.IsFile)
+                client.Headers["Origin"] = uri.Scheme + "://" + uri.Authority;
 
             
             var tempPath = Path.GetTempFileName();

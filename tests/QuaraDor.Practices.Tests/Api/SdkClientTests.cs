@@ -142,9 +142,11 @@ public class SdkClientTests
     }
 
     [Theory]
-    [InlineData(".ttl", ".ttl")]
-    [InlineData("", ".tmp")]
-    public async Task DownloadFileSavesTheUrlWithTheExtensionAndSendsTheRefererAsOrigin(string extension, string saved)
+    [InlineData(".ttl", ".ttl", "https://shop.test/orders/7", "https://shop.test")]
+    [InlineData("", ".tmp", "http://127.0.0.1:5100/orders/7", "http://127.0.0.1:5100")]
+    [InlineData(".ttl", ".ttl", "/orders/7", null)]
+    [InlineData(".ttl", ".ttl", null, null)]
+    public async Task DownloadFileSavesTheUrlWithTheExtensionAndSendsTheRefererAsOrigin(string extension, string saved, string referer, string sentOrigin)
     {
         string origin = null;
         await using var server = await LoopbackAsync(app => app.MapGet("/data", (HttpRequest request) =>
@@ -153,13 +155,13 @@ public class SdkClientTests
             return Results.Text("<a> <b> <c> .");
         }));
         var context = new DefaultHttpContext();
-        context.Request.Headers.Referer = "https://shop.test/orders/7";
+        context.Request.Headers.Referer = referer;
 
         var path = DataProviderHelper.DownloadFile(server.Urls.First() + "/data", context, extension);
 
         Assert.Equal(saved, Path.GetExtension(path));
         Assert.Equal("<a> <b> <c> .", File.ReadAllText(path));
-        Assert.Equal("https://shop.test", origin);
+        Assert.Equal(sentOrigin, origin);
         File.Delete(path);
     }
 }
