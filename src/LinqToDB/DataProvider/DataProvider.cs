@@ -32,10 +32,10 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             {
                 if (!_transactionAuditInitialized)
                 {
-                    //DANGER - this is unsafe in async - because there is no real lock over get and set separated -
-                    //multiple thread may access here at the same time
-                    _transactionAuditInitialized = true;
+                    //the service is set before the (volatile) flag, so a thread that sees the flag sees the service;
+                    //threads that get here at the same time each look it up, which does no harm
                     __transactionAudit = _serviceProvider.GetService<ITransactionAudit>();
+                    _transactionAuditInitialized = true;
                 }
                 return __transactionAudit;
             }
@@ -43,7 +43,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
         private ITransactionAudit? __transactionAudit = null;
 
 
-        bool _transactionAuditInitialized = false;
+        volatile bool _transactionAuditInitialized = false;
 
         private bool _isInitialized = false;
         private object _lockObjectForInit = new object();
@@ -660,6 +660,10 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     {
                         await extension(args);
                     }
+                    catch (GOPExceptionHandling.GOServerException)
+                    {
+                        throw;
+                    }
                     catch (Exception e)
                     {
                         techLogger.Error(e);
@@ -710,6 +714,10 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                         {
                             result = eventArgs.Result;
                         }
+                    }
+                    catch (GOPExceptionHandling.GOServerException)
+                    {
+                        throw;
                     }
                     catch (Exception ex)
                     {
@@ -1118,10 +1126,10 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 
             List<DatasetNotifyee> dataSetNotifyees = null;
             var dataSetNotifyeesWrapper = new ValueWrapper<List<DatasetNotifyee>>(dataSetNotifyees);
+            Exception? exception = null;
             try
             {
                 TENTITY? result = null;
-                Exception? exception = null;
                 try
                 {
                     await AuditBeginDataWriteAsync(parameters);
@@ -1177,7 +1185,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             }
             finally
             {
-                await AuditEndDataWriteAsync(parameters);
+                await AuditEndDataWriteAsync(parameters, exception);
             }
         }
 
