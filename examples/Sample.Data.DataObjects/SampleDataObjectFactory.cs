@@ -57,11 +57,16 @@ public class SampleDataObjectFactory<TENTITY, TCONTAINER, TCOLLECTION_CONTAINER>
 		return new TCONTAINER { InternalObjectId = entity.InternalObjectId, ObjectsDataSet = entity.ObjectsDataSet };
 	}
 
-	public object CreateDataSetContainer(DataObjectCollection<TENTITY> entities) => new TCOLLECTION_CONTAINER
+	public object CreateDataSetContainer(DataObjectCollection<TENTITY> entities)
 	{
-		InternalObjectIds = entities.Select(e => e.InternalObjectId.Value).ToList(),
-		ObjectsDataSet = entities.ObjectsDataSet ?? _serviceProvider.GetRequiredService<IObjectsDataSet>(),
-	};
+		var dataSet = entities.ObjectsDataSet ?? _serviceProvider.GetRequiredService<IObjectsDataSet>();
+		foreach (var entity in entities.Where(e => e.ObjectsDataSet == null)) dataSet.AddObject(entity);
+		return new TCOLLECTION_CONTAINER
+		{
+			InternalObjectIds = entities.Select(e => e.InternalObjectId.Value).ToList(),
+			ObjectsDataSet = dataSet,
+		};
+	}
 
 	public TENTITY DeserializeObject(string json, JsonSerializerSettings settings) =>
 		JsonConvert.DeserializeObject<TENTITY>(json, settings);

@@ -22,11 +22,20 @@ public class SampleStore
 		lock (_lock) return _rows.Values.ToList();
 	}
 
-	/// <summary>Applies the writes of a transaction at once: a row, or null for a delete.</summary>
+	/// <summary>
+	/// Applies the writes of a transaction at once: a row, or null for a delete. They are all refused where a row would then
+	/// reference no row (as another transaction, committed in between, can make it).
+	/// </summary>
 	internal void Apply(IReadOnlyDictionary<string, SampleDataObject> writes)
 	{
 		lock (_lock)
 		{
+			var rows = new Dictionary<string, SampleDataObject>(_rows);
+			foreach (var write in writes) rows[write.Key] = write.Value;
+			var dangling = rows.Values.FirstOrDefault(r => r != null && r.References.Any(x => rows.GetValueOrDefault(KeyOf(x.Entity, x.Id)) == null));
+			if (dangling != null)
+				throw new GOServerException("foreignKeyViolation", $"{dangling.GetType().Name} {dangling.Id} would reference a row that is not there");
+
 			foreach (var write in writes)
 			{
 				if (write.Value == null) _rows.Remove(write.Key);
