@@ -434,7 +434,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     //rollback attempt, or is locked out; a commit that failed once the
                     //transaction had ended still ends it here, and the exception goes back to the caller
 
-                    TraceLog("Rollback locked out (TransactionCommitLockedOut), returning without doing anything");
+                    TraceLog("Rollback locked out (TransactionCommitLockedOut), returning without rolling back");
                     if (_transactionIsCompleting && !adapter.IsTransactionInProgress)
                         await ResetAsync(EnumTransactionResult.Rollback);
                     if (exception != null)
