@@ -1,6 +1,6 @@
 // The subset of the xsd-generated SAML 2.0 classes (saml-schema-metadata-2.0, saml-schema-protocol-2.0,
 // saml-schema-assertion-2.0, xmldsig-core-schema) that the library uses: parsing an identity provider's
-// md:EntityDescriptor and serialising a samlp:AuthnRequest. The enums they share are in AuthSettings.cs.
+// md:EntityDescriptor and serialising a samlp:AuthnRequest. The enums they share are in Saml20Enums.cs.
 namespace AuthLib.Security.Saml20;
 
 [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
