@@ -75,7 +75,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 
 				if (taskResult.Result != null)
 				{
-					return (ActionResult<TENTITY_CONTAINER>)taskResult.Result;
+					return taskResult.Result;
 				}
 
 				var result = taskResult.Value;
@@ -85,8 +85,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 					return NotFound();
 				}
 
-				var dataToReturn = (TENTITY_CONTAINER)_dataObjectFactory.CreateDataSetContainer(result);
-				return dataToReturn;
+				return (TENTITY_CONTAINER)_dataObjectFactory.CreateDataSetContainer(result);
 			}
 			catch (ForbiddenAccessException httpForbiddenEx)
 			{
@@ -162,7 +161,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 
 				if (taskResult.Result != null)
 				{
-					return (ActionResult<TENTITY_COLLECTION_CONTAINER>)taskResult.Result;
+					return taskResult.Result;
 				}
 
 				var result = taskResult.Value;
@@ -172,9 +171,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 					return NotFound();
 				}
 
-				var resultAsDataSet = (TENTITY_COLLECTION_CONTAINER)_dataObjectFactory.CreateDataSetContainer(result);
-
-				return (TENTITY_COLLECTION_CONTAINER)resultAsDataSet;
+				return (TENTITY_COLLECTION_CONTAINER)_dataObjectFactory.CreateDataSetContainer(result);
 			}
 			catch (ForbiddenAccessException httpForbiddenEx)
 			{
@@ -357,9 +354,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 				result.ObjectsDataSet.SerializeTechnicalProperties = false;
 				result.ObjectsDataSet.InitializeRelationsToInclude(typeof(TENTITY), include);
 
-				var dataToReturn = result;
-				_extensions.OnRequestAction(new ApiExtensionResponseData { action = objectToSave.IsNew ? "CREATE" : "UPDATE", context = "JSON WRITE", data = JsonConvert.SerializeObject(dataToReturn, _jsonSerializerSettings) });
-				return dataToReturn;
+				_extensions.OnRequestAction(new ApiExtensionResponseData { action = objectToSave.IsNew ? "CREATE" : "UPDATE", context = "JSON WRITE", data = JsonConvert.SerializeObject(result, _jsonSerializerSettings) });
+				return result;
 			}
 			catch (ForbiddenAccessException httpForbiddenEx)
 			{
@@ -498,8 +494,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 				var provider = _entityDataProvider.GetDataProviderForEntity(objectFromDatabase);
 
 				if (dry) {
-                    string ok = await DoDryDeleteAsync(objectFromDatabase, provider);
-                    return Ok(ok);
+					return Ok(await DoDryDeleteAsync(objectFromDatabase, provider));
 				}
 
 				await provider.DeleteAsync(objectFromDatabase);
@@ -528,8 +523,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 
 				_dataProviderTransaction.Parameters.Add("DeleteHandler.DryDelete", true);
 				dynamic theProvider = provider;
-				dynamic task = theProvider.DeleteAsync(instance, parameters: _dataProviderTransaction.Parameters);
-				await task;
+				await theProvider.DeleteAsync(instance, parameters: _dataProviderTransaction.Parameters);
 			}
 			catch(Exception) {
 				await _dataProviderTransaction.AbortAsync();
@@ -541,8 +535,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 						: null;
 
 			if (deleteStack != null) {
-				var json = Newtonsoft.Json.JsonConvert.SerializeObject(deleteStack.Resolved);	
-				return json;
+				return Newtonsoft.Json.JsonConvert.SerializeObject(deleteStack.Resolved);
 			}
 			else {
 				await _dataProviderTransaction.AbortAsync();
