@@ -16,39 +16,39 @@ public class ApiFilterArgumentBuilder : IApiFilterArgumentBuilder
 
         for (var i = 0; i < filterArguments.Length; i++)
         {
-            var obj = filterArguments[i];
+            var filterArgument = filterArguments[i];
             ApiFilterArgument apiFilterArgument = new();
 
 
-            if (obj != null)
+            if (filterArgument != null)
             {
-                var objType = obj.GetType();
-                apiFilterArgument.IsArray = objType.IsArray;
+                var argumentType = filterArgument.GetType();
+                apiFilterArgument.IsArray = argumentType.IsArray;
 
                 if (apiFilterArgument.IsArray)
                 {
-                    var type = objType.GetElementType();
-                    apiFilterArgument.IsNullable = Nullable.GetUnderlyingType(type) != null;
+                    var elementType = argumentType.GetElementType();
+                    apiFilterArgument.IsNullable = Nullable.GetUnderlyingType(elementType) != null;
                     apiFilterArgument.TypeName = apiFilterArgument.IsNullable
-                        ? Nullable.GetUnderlyingType(type).FullName
-                        : type.FullName;
-                    var array = obj as Array;
+                        ? Nullable.GetUnderlyingType(elementType).FullName
+                        : elementType.FullName;
+                    var array = filterArgument as Array;
                     apiFilterArgument.Values = new string[array.Length];
                     for (var j = 0; j < array.Length; j++)
                     {
-                        var val = array.GetValue(j);
-                        apiFilterArgument.Values[j] = val != null ? ToArgumentString(val) : null;
+                        var element = array.GetValue(j);
+                        apiFilterArgument.Values[j] = element != null ? ToArgumentString(element) : null;
                     }
                 }
                 else
                 {
-                    apiFilterArgument.IsNullable = Nullable.GetUnderlyingType(objType) != null;
+                    apiFilterArgument.IsNullable = Nullable.GetUnderlyingType(argumentType) != null;
 
                     apiFilterArgument.TypeName = apiFilterArgument.IsNullable
-                        ? Nullable.GetUnderlyingType(objType).FullName
-                        : objType.FullName;
+                        ? Nullable.GetUnderlyingType(argumentType).FullName
+                        : argumentType.FullName;
 
-                    apiFilterArgument.Value = ToArgumentString(obj);
+                    apiFilterArgument.Value = ToArgumentString(filterArgument);
                 }
             }
             else
@@ -166,8 +166,7 @@ public class ApiFilterArgumentBuilder : IApiFilterArgumentBuilder
 
         if (isNullable && valueType != null && valueType.IsValueType)
         {
-            var nullableType = typeof(Nullable<>).MakeGenericType(valueType);
-            return nullableType;
+            return typeof(Nullable<>).MakeGenericType(valueType);
         }
 
         return valueType;
