@@ -87,8 +87,7 @@ public abstract class BaseService
         {
             var responseBody = await response.Content.ReadAsStringAsync();
             var json = JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
-            string csrfToken = json["csrfToken"];
-            return csrfToken;
+            return json["csrfToken"];
         }
         throw new Exception($"Failed to retrieve CSRF token. Status code: {response.StatusCode}");
     }
