@@ -51,8 +51,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Storage
             if (mode == System.IO.FileMode.Open)
             {
                 filePath = GetFilePath(filePath);
-                var returnValue = new System.IO.FileStream(filePath, mode, access, share);
-                return returnValue;
+                return new System.IO.FileStream(filePath, mode, access, share);
             }
             else if (mode == System.IO.FileMode.Create)
             {
