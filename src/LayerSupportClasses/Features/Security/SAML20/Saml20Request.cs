@@ -57,9 +57,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.SAML20
 
                 if (idp.WantAuthnRequestsSigned)
                 {
-                    Tuple<string, string> tmp = Utils.SerializeSignedDeflate64(Request, config.SigningCert);
-                    SAMLRequest = tmp.Item1;
-                    SigAlg = tmp.Item2;
+                    Tuple<string, string> signedRequest = Utils.SerializeSignedDeflate64(Request, config.SigningCert);
+                    SAMLRequest = signedRequest.Item1;
+                    SigAlg = signedRequest.Item2;
                     var signedQuery = Encoding.UTF8.GetBytes("SAMLRequest=" + HttpUtility.UrlEncode(SAMLRequest) + "&SigAlg=" + HttpUtility.UrlEncode(SigAlg));
                     signature = Convert.ToBase64String(config.SigningCert.GetRSAPrivateKey().SignData(signedQuery, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
                 }
@@ -74,9 +74,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.SAML20
 
                 if (idp.WantAuthnRequestsSigned)
                 {
-                    Tuple<string, string> tmp = Utils.SerializeSigned64(Request, config.SigningCert);
-                    SAMLRequest = tmp.Item1;
-                    SigAlg = tmp.Item2;
+                    Tuple<string, string> signedRequest = Utils.SerializeSigned64(Request, config.SigningCert);
+                    SAMLRequest = signedRequest.Item1;
+                    SigAlg = signedRequest.Item2;
                 }
                 else
                 {
@@ -106,10 +106,10 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.SAML20
         /// <returns>Redirect URL.</returns>
         public string GetRedirectUrl(string samlEndpoint)
         {
-            var p = samlEndpoint.Contains("?") ? "&" : "?";
+            var separator = samlEndpoint.Contains("?") ? "&" : "?";
             return SigAlg.Length > 0
-                ? samlEndpoint + p + "SAMLRequest=" + HttpUtility.UrlEncode(SAMLRequest) + "&SigAlg=" + HttpUtility.UrlEncode(SigAlg) + (signature.Length > 0 ? "&Signature=" + HttpUtility.UrlEncode(signature) : "")
-                : samlEndpoint + p + "SAMLRequest=" + HttpUtility.UrlEncode(SAMLRequest);
+                ? samlEndpoint + separator + "SAMLRequest=" + HttpUtility.UrlEncode(SAMLRequest) + "&SigAlg=" + HttpUtility.UrlEncode(SigAlg) + (signature.Length > 0 ? "&Signature=" + HttpUtility.UrlEncode(signature) : "")
+                : samlEndpoint + separator + "SAMLRequest=" + HttpUtility.UrlEncode(SAMLRequest);
         }
     }
 }
