@@ -25,21 +25,19 @@ namespace QuaraDor.Security.SAML20.Tools
             if (start < 0)
                 return null;
             start += header.Length;
-            var end = pemString.IndexOf(footer, start, StringComparison.Ordinal) - start;
+            var length = pemString.IndexOf(footer, start, StringComparison.Ordinal) - start;
 
-            if (start < 0 || end < 0)
+            if (start < 0 || length < 0)
                 return null;
 
-            return Convert.FromBase64String(pemString.Substring(start, end));
+            return Convert.FromBase64String(pemString.Substring(start, length));
         }
 
         public static X509Certificate2 LoadCertificate(string path)
         {
-            var pemFileConent = File.ReadAllText(path);
-            var certRawData = GetBytesFromPEM(pemFileConent, "CERTIFICATE");
-            var certificate = new X509Certificate2(certRawData);
-
-            return certificate;
+            var pemFileContent = File.ReadAllText(path);
+            var certRawData = GetBytesFromPEM(pemFileContent, "CERTIFICATE");
+            return new X509Certificate2(certRawData);
         }
 
         public static Tuple<string, string> SerializeSignedDeflate64<T>(T obj, X509Certificate2 signingKey)
@@ -257,9 +255,9 @@ namespace QuaraDor.Security.SAML20.Tools
 
             var reference = (Reference)signedXml.SignedInfo.References[0];
             string xmlElementId = reference.Uri.Substring(1);
-            XmlElement referedElement = signedXml.GetIdElement(xmlDoc, xmlElementId);
+            XmlElement referencedElement = signedXml.GetIdElement(xmlDoc, xmlElementId);
 
-            if (referedElement == xmlDoc.DocumentElement)
+            if (referencedElement == xmlDoc.DocumentElement)
                 return true;
 
             var nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
@@ -270,7 +268,7 @@ namespace QuaraDor.Security.SAML20.Tools
             var subject = xmlDoc.SelectSingleNode("/samlp:Response/saml:Assertion", nsmgr) as XmlElement;
 
             // The reference subject should be a response or an assertion
-            if (subject != referedElement)
+            if (subject != referencedElement)
                 return false;
 
             return true;
