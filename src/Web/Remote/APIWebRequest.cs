@@ -24,8 +24,8 @@ namespace QuaraDor.Practices.Web.Remote
 
         public string getToken(string loginUrl, string username, string password)
         {           
-            string seperator = loginUrl.Contains("?") ? "&" : "?";
-            string authUrl = $"{loginUrl}{seperator}username={HttpUtility.UrlEncode(username)}&password={HttpUtility.UrlEncode(password)}";
+            string separator = loginUrl.Contains("?") ? "&" : "?";
+            string authUrl = $"{loginUrl}{separator}username={HttpUtility.UrlEncode(username)}&password={HttpUtility.UrlEncode(password)}";
 
             try
             {
@@ -100,7 +100,7 @@ namespace QuaraDor.Practices.Web.Remote
         public APIWebResponse ProcessAPIWebRequest(string url, TypeCall api_method, string json, string token, Dictionary<string, string> queryParams = null )
         {
 
-            APIWebResponse wReturn = null;
+            APIWebResponse response = null;
 
             string madeUrl = url;
             var method = "";
@@ -145,7 +145,7 @@ namespace QuaraDor.Practices.Web.Remote
                     fillInRequestBody(httpWebRequest, json, queryParams);
                 }
                 
-                wReturn = GetResponse();
+                response = GetResponse();
                 
 
 
@@ -160,7 +160,7 @@ namespace QuaraDor.Practices.Web.Remote
 
                 if (wex.Status == WebExceptionStatus.ProtocolError && wex.Response != null)
                 {
-                    wReturn = new APIWebResponse( wex.Response as HttpWebResponse, wex.Message);
+                    response = new APIWebResponse( wex.Response as HttpWebResponse, wex.Message);
                 }
                 else
                 {
@@ -178,7 +178,7 @@ namespace QuaraDor.Practices.Web.Remote
 
             }
 
-            return wReturn;
+            return response;
 
         }
 
@@ -220,24 +220,24 @@ namespace QuaraDor.Practices.Web.Remote
 
             byte[] data = UTF8Encoding.UTF8.GetBytes( json );
 
-            using( var streamWriter = httpWebRequest.GetRequestStream() )
+            using( var requestStream = httpWebRequest.GetRequestStream() )
             {
-                streamWriter.Write( data, 0, data.Length );
+                requestStream.Write( data, 0, data.Length );
 
                 if ( queryParams != null && queryParams.Any())
                 {
                     foreach ( KeyValuePair<string, string> param in queryParams )
                     {
-                        byte[] _data = UTF8Encoding.UTF8.GetBytes( "&" + HttpUtility.UrlEncode( param.Key ) + "=" + HttpUtility.UrlEncode( param.Value ) );
+                        byte[] paramData = UTF8Encoding.UTF8.GetBytes( "&" + HttpUtility.UrlEncode( param.Key ) + "=" + HttpUtility.UrlEncode( param.Value ) );
 
-                        streamWriter.Write( _data, 0, _data.Length );
+                        requestStream.Write( paramData, 0, paramData.Length );
                     }
 
                 }
 
 
-                streamWriter.Flush();
-                streamWriter.Close();
+                requestStream.Flush();
+                requestStream.Close();
             }
         }
 
