@@ -54,12 +54,12 @@ namespace QuaraDor.Practices.LayerSupportClasses.Features.Security.Common
             using var aesAlg = Aes.Create();
             aesAlg.Key = _encryptionKey;
             var fullCipher = Convert.FromBase64String(encryptedText);
-            var mac = fullCipher.Length - HMACSHA256.HashSizeInBytes;
-            if (mac < 0 || !CryptographicOperations.FixedTimeEquals(HMACSHA256.HashData(_authenticationKey, fullCipher.AsSpan(0, mac)), fullCipher.AsSpan(mac)))
+            var macStart = fullCipher.Length - HMACSHA256.HashSizeInBytes;
+            if (macStart < 0 || !CryptographicOperations.FixedTimeEquals(HMACSHA256.HashData(_authenticationKey, fullCipher.AsSpan(0, macStart)), fullCipher.AsSpan(macStart)))
                 throw new CryptographicException("The encrypted string was altered.");
 
             var iv = new byte[aesAlg.BlockSize / 8];
-            var cipher = new byte[mac - iv.Length];
+            var cipher = new byte[macStart - iv.Length];
 
             Buffer.BlockCopy(fullCipher, 0, iv, 0, iv.Length);
             Buffer.BlockCopy(fullCipher, iv.Length, cipher, 0, cipher.Length);
