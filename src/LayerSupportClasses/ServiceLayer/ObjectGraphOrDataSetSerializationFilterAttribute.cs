@@ -29,8 +29,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
                 else
                     serializationSettings = ActivatorUtilities.CreateInstance<DataSetSerializationSettings>(_serviceProvider);
 
-                JsonResult newResult = new JsonResult(result.Value, serializationSettings) { StatusCode = result.StatusCode };
-                context.Result = newResult;
+                context.Result = new JsonResult(result.Value, serializationSettings) { StatusCode = result.StatusCode };
             }
             base.OnActionExecuted(context);
         }
