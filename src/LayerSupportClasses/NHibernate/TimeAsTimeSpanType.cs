@@ -52,12 +52,12 @@ namespace QuaraDor.Practices.LayerSupportClasses.NHibernate
 
         public object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
         {
-            Object obj = rs[names[0]];
-            if (obj == DBNull.Value)
+            object value = rs[names[0]];
+            if (value == DBNull.Value)
             {
                 return null;
             }
-            return (TimeSpan)obj;
+            return (TimeSpan)value;
         }
 
         public void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
@@ -75,12 +75,12 @@ namespace QuaraDor.Practices.LayerSupportClasses.NHibernate
 
         public object NullSafeGet(IDataReader rs, string[] names, object owner)
         {
-            System.Object obj = rs[names[0]];
-            if (obj == DBNull.Value)
+            object value = rs[names[0]];
+            if (value == DBNull.Value)
             {
                 return null;
             }
-            return (TimeSpan)obj;
+            return (TimeSpan)value;
         }
 
         public void NullSafeSet(IDbCommand cmd, object value, int index)
