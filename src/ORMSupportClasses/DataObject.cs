@@ -414,7 +414,7 @@ namespace QuaraDor.Practices.ORMSupportClasses
             if (dataset == null) return;  // Nothing to merge!
             if (dataset == this.ObjectsDataSet) return; // Same dataset, nothing to merge
 
-            lock(__mergeLock)
+            lock(_mergeLock)
             {
                 EnsureDataSet();
 
@@ -437,7 +437,7 @@ namespace QuaraDor.Practices.ORMSupportClasses
             }
         }
 
-        private readonly object __mergeLock = new object();
+        private readonly object _mergeLock = new object();
 
         public virtual T AdoptReference<T>(T other, bool addFullGraph = false) where T : class, IDataObject
         {
