@@ -111,8 +111,7 @@ namespace QuaraDor.Practices.ORMSupportClasses
                 case NotifyCollectionChangedAction.Add:
                     foreach(var newItemObject in e.NewItems)
                     {
-                        var newItem = newItemObject;
-                        this.ObjectsDataSet?.AddOrReplaceObject(newItem as IDataObject);
+                        this.ObjectsDataSet?.AddOrReplaceObject(newItemObject as IDataObject);
                     }
                     break;
 
