@@ -861,13 +861,11 @@ namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
                     // Safe conversion without triggering proxies or lazy loading
                     if (previousState[i] != null)
                     {
-                        var convertedValue = SafeToString(previousState[i], 50);
-                        previousValue = convertedValue ?? "NULL";
+                        previousValue = SafeToString(previousState[i], 50) ?? "NULL";
                     }
                     if (currentState[i] != null)
                     {
-                        var convertedValue = SafeToString(currentState[i], 50);
-                        currentValue = convertedValue ?? "NULL";
+                        currentValue = SafeToString(currentState[i], 50) ?? "NULL";
                     }
                     
                     var propName = propertyNames != null && i < propertyNames.Length ? propertyNames[i] : $"p{i}";
@@ -1221,8 +1219,7 @@ namespace QuaraDor.Practices.ORMSupportClasses.NHibernate
             // Check for NHibernate proxy
             if (IsNHibernateProxy(obj))
             {
-                var proxyType = obj.GetType();
-                var actualType = proxyType.BaseType ?? proxyType;
+                var actualType = objType.BaseType ?? objType;
                 return $"[Proxy:{actualType.Name}]";
             }
             
