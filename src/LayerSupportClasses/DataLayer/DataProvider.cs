@@ -1037,7 +1037,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 
                     // Apply the latePaging if required
                     // Doing pagining binds the objects to the objectsdataset passed as context, and can jeopardize the operation if there are pending changes in the context object! (we saw this for Save)
-                    if (pageNumber != 0 && pageSize > 0 && ParameterKeys.IsOptionEnabled(parameters, "DataProvider.GetCollection.LatePaging"))
+                    if (pageNumber != 0 && pageSize > 0 && ParameterKeys.IsOptionEnabled(parameters, ParameterKeys.DataProviderGetCollectionLatePaging))
                         resultWrapper.Value.TakePage(pageNumber, pageSize);
 
 
@@ -1137,20 +1137,20 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     result = await FireOnBeforeSaveAsync(entity, securityFilterExpressionWrapper, includes, context, parameters, skipSecurity, dataSetNotifyeesWrapper);
                     if (result == null)
                     {
-                        if (parameters.ContainsKey("DataMappers.Deep"))
-                            parameters["DataMappers.Deep"] = deepMapping;
+                        if (parameters.ContainsKey(ParameterKeys.DeepDataMapping))
+                            parameters[ParameterKeys.DeepDataMapping] = deepMapping;
                         else
-                            parameters.Add("DataMappers.Deep", deepMapping);
+                            parameters.Add(ParameterKeys.DeepDataMapping, deepMapping);
 
                         if (skipSecurity)
-                            ParameterKeys.EnsureParameter(parameters, "ORM.Refetch.SkipSecurity", true);
+                            ParameterKeys.EnsureParameter(parameters, ParameterKeys.ORMSaveRefetchSkipSecurity, true);
 
                         result = await DoSaveAsync(entity, securityFilterExpressionWrapper.Value, includes, context, parameters);
 
-                        parameters.Remove("DataMappers.Deep");
+                        parameters.Remove(ParameterKeys.DeepDataMapping);
 
                         if (skipSecurity)
-                            parameters.Remove("ORM.Refetch.SkipSecurity");
+                            parameters.Remove(ParameterKeys.ORMSaveRefetchSkipSecurity);
                     }
 
                     if (includes != null && includes.Any() && result != null)

@@ -109,8 +109,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
         {
             get
             {
-                return (Parameters != null && Parameters.ContainsKey("Transactions.DataAccessAdapter")) ?
-                    Parameters["Transactions.DataAccessAdapter"] as IDataTransactionAdapter : null;
+                return (Parameters != null && Parameters.ContainsKey(ParameterKeys.DataAccessAdapter)) ?
+                    Parameters[ParameterKeys.DataAccessAdapter] as IDataTransactionAdapter : null;
             }
         }
 
@@ -216,7 +216,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                 {
                     dataTransactionAdapter = _dataTransactionAdapter;
 
-                    _Parameters["Transactions.DataAccessAdapter"] = _dataTransactionAdapter;
+                    _Parameters[ParameterKeys.DataAccessAdapter] = _dataTransactionAdapter;
                 }
 
                 bool startNewTransaction = !dataTransactionAdapter.IsTransactionInProgress;
@@ -233,13 +233,13 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     TraceLog("START: Transaction " + name + " begins");
                 }
 
-                if (!Parameters.ContainsKey("Transactions.TransactionParticipantCount"))
+                if (!Parameters.ContainsKey(ParameterKeys.TransactionParticipantCount))
                 {
-                    Parameters.Add("Transactions.TransactionParticipantCount", 1);
+                    Parameters.Add(ParameterKeys.TransactionParticipantCount, 1);
                 }
                 else
                 {
-                    Parameters["Transactions.TransactionParticipantCount"] = ((int)Parameters["Transactions.TransactionParticipantCount"]) + 1;
+                    Parameters[ParameterKeys.TransactionParticipantCount] = ((int)Parameters[ParameterKeys.TransactionParticipantCount]) + 1;
                 }
 
                 //add participant to participant list
@@ -306,7 +306,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 
                 //if no transaction counter is available then it must not be managed by this
                 //transaction provider, but by another one, so exit
-                if (!_Parameters.ContainsKey("Transactions.TransactionParticipantCount"))
+                if (!_Parameters.ContainsKey(ParameterKeys.TransactionParticipantCount))
                 {
                     if (adapter.IsTransactionInProgress)
                     {
@@ -315,13 +315,13 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     return;
                 }
 
-                int numRemainingTransacionParticipants = (int)Parameters["Transactions.TransactionParticipantCount"] - 1;
+                int numRemainingTransacionParticipants = (int)Parameters[ParameterKeys.TransactionParticipantCount] - 1;
 
                 //check if there are participants remaining in transaction
                 if (numRemainingTransacionParticipants > 0)
                 {
                     //reduce the particpant count 
-                    _Parameters["Transactions.TransactionParticipantCount"] = numRemainingTransacionParticipants;
+                    _Parameters[ParameterKeys.TransactionParticipantCount] = numRemainingTransacionParticipants;
 
                     //remove the current participant
                     RemoveParticipant(caller);
@@ -340,7 +340,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                 else
                 {
                     //there are no other transaction participants - set the counter to zero incase we are not transaction owner
-                    _Parameters["Transactions.TransactionParticipantCount"] = 0;
+                    _Parameters[ParameterKeys.TransactionParticipantCount] = 0;
 
                     //remove the current participant
                     RemoveParticipant(caller);
@@ -428,7 +428,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     return;
                 }
 
-                if (!adapter.IsTransactionInProgress || _Parameters.ContainsKey("TransactionCommitLockedOut"))
+                if (!adapter.IsTransactionInProgress || _Parameters.ContainsKey(ParameterKeys.TransactionCommitLockedOut))
                 {
                     //This transaction has already been rolled back by an enclosing 
                     //rollback attempt, or is locked out; a commit that failed once the
@@ -521,7 +521,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                 }
                 try
                 {
-                    if (adapter.IsTransactionInProgress && !_Parameters.ContainsKey("TransactionCommitLockedOut"))
+                    if (adapter.IsTransactionInProgress && !_Parameters.ContainsKey(ParameterKeys.TransactionCommitLockedOut))
                     {
                         _transactionIsCompleting = true;
 
@@ -576,9 +576,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             OnBeforeRollbackAsync.Clear();
             OnBeforeCommitAsync.Clear();
 
-            _Parameters.Remove("Transactions.TransactionParticipantCount");
-            _Parameters.Remove("Transactions.DataAccessAdapter");
-            _Parameters.Remove("Transactions.TransactionId");
+            _Parameters.Remove(ParameterKeys.TransactionParticipantCount);
+            _Parameters.Remove(ParameterKeys.DataAccessAdapter);
+            _Parameters.Remove(ParameterKeys.TransactionId);
 
             _Parameters = null;
         }
@@ -587,7 +587,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
         {
             if (caller == null)
             {
-                TraceLog("JOIN: (anonymous object) (" + name + "), participant count = " + Parameters["Transactions.TransactionParticipantCount"]);
+                TraceLog("JOIN: (anonymous object) (" + name + "), participant count = " + Parameters[ParameterKeys.TransactionParticipantCount]);
             }
             else
             {
@@ -600,7 +600,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                 else
                 {
                     _participants.Add(caller.Id, caller);
-                    TraceLog("JOIN: " + objectDesc + ", participant count = " + Parameters["Transactions.TransactionParticipantCount"]);
+                    TraceLog("JOIN: " + objectDesc + ", participant count = " + Parameters[ParameterKeys.TransactionParticipantCount]);
                 }
             }
         }
@@ -609,7 +609,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
         {
             if (caller == null)
             {
-                TraceLog("LEAVE: (anonymous object), participant count = " + Parameters["Transactions.TransactionParticipantCount"]);
+                TraceLog("LEAVE: (anonymous object), participant count = " + Parameters[ParameterKeys.TransactionParticipantCount]);
             }
             else
             {
@@ -624,7 +624,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                 else
                 {
                     _participants.Remove(caller.Id);
-                    TraceLog("LEAVE: " + objectDesc + ", participant count = " + Parameters["Transactions.TransactionParticipantCount"]);
+                    TraceLog("LEAVE: " + objectDesc + ", participant count = " + Parameters[ParameterKeys.TransactionParticipantCount]);
                 }
             }
         }
@@ -665,7 +665,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
         /// <returns></returns>
         private async Task AuditStartTransactionAsync()
         {
-            _Parameters["Transactions.TransactionId"] = TransactionId = System.Guid.NewGuid();
+            _Parameters[ParameterKeys.TransactionId] = TransactionId = System.Guid.NewGuid();
             var transactionAudit = _serviceProvider.GetService<ITransactionAudit>();
             if (transactionAudit != null)
                 await transactionAudit.OnTransactionStartedAsync(Parameters);

@@ -29,13 +29,13 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             get 
             {
                 if (this.Transaction.Parameters == null) return null;
-                var deleteHandler = this.Transaction.Parameters.ContainsKey("DeleteHandler.DeleteStack") ? 
-                    this.Transaction.Parameters["DeleteHandler.DeleteStack"] as DeleteStack : null;
+                var deleteHandler = this.Transaction.Parameters.ContainsKey(ParameterKeys.DeleteStack) ? 
+                    this.Transaction.Parameters[ParameterKeys.DeleteStack] as DeleteStack : null;
 
                 if (deleteHandler == null)
                 {
                     deleteHandler = _httpContextAccessor.HttpContext.RequestServices.GetService<DeleteStack>();
-                    this.Transaction.Parameters.Add("DeleteHandler.DeleteStack", deleteHandler);
+                    this.Transaction.Parameters.Add(ParameterKeys.DeleteStack, deleteHandler);
                 }
                 
                 return deleteHandler;
@@ -46,8 +46,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
         { 
             if (this.Transaction.Parameters == null) return;
 
-            if (this.Transaction.Parameters.ContainsKey("DeleteHandler.DeleteStack"))
-                this.Transaction.Parameters.Remove("DeleteHandler.DeleteStack");
+            if (this.Transaction.Parameters.ContainsKey(ParameterKeys.DeleteStack))
+                this.Transaction.Parameters.Remove(ParameterKeys.DeleteStack);
 
             this.DeleteStack.RootObject = obj;
         }
@@ -66,8 +66,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             {
                 return 
                     this.Transaction.Parameters != null &&
-                    this.Transaction.Parameters.ContainsKey("DeleteHandler.DeleteStack") &&
-                    !(this.Transaction.Parameters["DeleteHandler.DeleteStack"] as DeleteStack).Phase.Equals(DeletePhase.Complete); 
+                    this.Transaction.Parameters.ContainsKey(ParameterKeys.DeleteStack) &&
+                    !(this.Transaction.Parameters[ParameterKeys.DeleteStack] as DeleteStack).Phase.Equals(DeletePhase.Complete); 
             } 
         }
 
@@ -98,8 +98,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             {
                 return
                     this.Transaction != null &&
-                    this.Transaction.Parameters.ContainsKey("DeleteHandler.DryDelete") &&
-                    (bool)this.Transaction.Parameters["DeleteHandler.DryDelete"];
+                    this.Transaction.Parameters.ContainsKey(ParameterKeys.DryDelete) &&
+                    (bool)this.Transaction.Parameters[ParameterKeys.DryDelete];
             }
         }
         
@@ -111,8 +111,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
         public async Task DeleteAsync(IDataObject obj, DataProviderDeleteSettings settings, Dictionary<string, object> parameters)
         {
             bool canCommit = !Transaction.IsTransactionInProgress;
-            if (!parameters.ContainsKey("TransactionCommitLockedOut"))
-                parameters.Add("TransactionCommitLockedOut", true);
+            if (!parameters.ContainsKey(ParameterKeys.TransactionCommitLockedOut))
+                parameters.Add(ParameterKeys.TransactionCommitLockedOut, true);
             await this.Transaction.JoinAsync(parameters, "DeleteResolver.Delete");
             
             InitDeleteStack(obj);
@@ -121,7 +121,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             {
                 await this.TraverseAsync(obj, settings);
 
-                Transaction.Parameters.Remove("TransactionCommitLockedOut");
+                Transaction.Parameters.Remove(ParameterKeys.TransactionCommitLockedOut);
 
                 if (canCommit)
                 {
@@ -177,7 +177,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     }
                     catch
                     {
-                        Transaction.Parameters.Remove("TransactionCommitLockedOut");
+                        Transaction.Parameters.Remove(ParameterKeys.TransactionCommitLockedOut);
                         throw;
                     }
                 }

@@ -28,10 +28,10 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             if (parameters == null)
                 throw new Exception("DatabaseTransactionProvider.NewTransaction - parameters cannot be null");
 
-            if (parameters.ContainsKey("Transactions.Transaction"))
+            if (parameters.ContainsKey(ParameterKeys.Transaction))
                 throw new Exception("DatabaseTransactionProvider.NewTransaction - parameters already contain a transaction instance");
 
-            parameters.Add("Transactions.Transaction", _clientTransaction);
+            parameters.Add(ParameterKeys.Transaction, _clientTransaction);
 
             return _clientTransaction;
         }
@@ -42,9 +42,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
         /// <param name="parameters"></param>
         public IDataProviderTransaction GetTransaction(Dictionary<string, object> parameters)
         {
-            if (parameters != null && parameters.ContainsKey("Transactions.Transaction"))
+            if (parameters != null && parameters.ContainsKey(ParameterKeys.Transaction))
             {
-                return parameters["Transactions.Transaction"] as IDataProviderTransaction;
+                return parameters[ParameterKeys.Transaction] as IDataProviderTransaction;
             }
             else
                 return _dataProviderTransaction;
