@@ -29,16 +29,16 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             get 
             {
                 if (this.Transaction.Parameters == null) return null;
-                var deleteHandler = this.Transaction.Parameters.ContainsKey(ParameterKeys.DeleteStack) ? 
+                var deleteStack = this.Transaction.Parameters.ContainsKey(ParameterKeys.DeleteStack) ? 
                     this.Transaction.Parameters[ParameterKeys.DeleteStack] as DeleteStack : null;
 
-                if (deleteHandler == null)
+                if (deleteStack == null)
                 {
-                    deleteHandler = _httpContextAccessor.HttpContext.RequestServices.GetService<DeleteStack>();
-                    this.Transaction.Parameters.Add(ParameterKeys.DeleteStack, deleteHandler);
+                    deleteStack = _httpContextAccessor.HttpContext.RequestServices.GetService<DeleteStack>();
+                    this.Transaction.Parameters.Add(ParameterKeys.DeleteStack, deleteStack);
                 }
                 
-                return deleteHandler;
+                return deleteStack;
             }
         }
 
