@@ -420,10 +420,10 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     if (eventArgs.Result != resultWrapper.Value)
                     {
                         // We reset the results in the wrappers
-                        IEnumerable<IDataObject> iter = (IEnumerable<IDataObject>)eventArgs.Result;
+                        IEnumerable<IDataObject> entities = (IEnumerable<IDataObject>)eventArgs.Result;
                         DataObjectCollection<TENTITY> result = new DataObjectCollection<TENTITY>();
-                        result.ObjectsDataSet = iter.FirstOrDefault() == null ? _serviceProvider.GetRequiredService<IObjectsDataSet>() : iter.First().ObjectsDataSet;
-                        result.AddRange(iter.Select(x => (TENTITY)x));
+                        result.ObjectsDataSet = entities.FirstOrDefault() == null ? _serviceProvider.GetRequiredService<IObjectsDataSet>() : entities.First().ObjectsDataSet;
+                        result.AddRange(entities.Select(x => (TENTITY)x));
 
                         resultWrapper.Value = result;
                     }
@@ -590,9 +590,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             if (dataSetNotifyees != null)
             {
 
-                foreach (var o in dataSetNotifyees)
+                foreach (var notifyee in dataSetNotifyees)
                 {
-                    var unsaved = o.Entity;
+                    var unsaved = notifyee.Entity;
                     OnAfterSaveDataSetEventArgs args = new OnAfterSaveDataSetEventArgs()
                     {
                         IsMainEntity = object.ReferenceEquals(unsaved, entity),
@@ -605,9 +605,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                         SkipSecurity = skipSecurity
                     };
 
-                    if ((((dynamic)o.DataProviderToNotify).OnAfterSaveDataSet != null))
+                    if ((((dynamic)notifyee.DataProviderToNotify).OnAfterSaveDataSet != null))
                     {
-                        var extensions = ((dynamic)o.DataProviderToNotify).OnAfterSaveDataSet.GetInvocationList();
+                        var extensions = ((dynamic)notifyee.DataProviderToNotify).OnAfterSaveDataSet.GetInvocationList();
                         int i = extensions.Length - 1;
                         while (i >= 0)
                         {
@@ -763,11 +763,11 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                 {
                     var extensionInterfaceType = typeof(IDataProviderExtension<>).MakeGenericType(baseFromChild);
                     var dataProviderType = typeof(IDataProvider<>).MakeGenericType(baseFromChild);
-                    var iterator = _serviceProvider.GetServices(extensionInterfaceType);
-                    foreach (var instance in iterator)
+                    var extensions = _serviceProvider.GetServices(extensionInterfaceType);
+                    foreach (var instance in extensions)
                     {
-                        var dpInstance = (IDataProviderExtension)(instance);
-                        dpInstance.Init((IDataProvider)this);
+                        var extension = (IDataProviderExtension)instance;
+                        extension.Init(this);
                     }
                 }
                 _isInitialized = true;
@@ -827,7 +827,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             {
                 await AuditBeginDataWriteAsync(parameters);
 
-                bool isTransactionStarted = false;
+                bool hasLeftTransaction = false;
                 IDataProviderTransaction transaction = this.EnsureTransaction(parameters);
                 TransactionParticipant transactionParticipant = transaction != null ? new TransactionParticipant
                 {
@@ -851,7 +851,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     }
                     catch (Exception e)
                     {
-                        isTransactionStarted = true;
+                        hasLeftTransaction = true;
 
                         try
                         {
@@ -868,7 +868,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                 }
                 finally
                 {
-                    if (!isTransactionStarted) await transaction.LeaveAsync(null, transactionParticipant);
+                    if (!hasLeftTransaction) await transaction.LeaveAsync(null, transactionParticipant);
                     await AuditEndDataWriteAsync(parameters);
                 }
             }
