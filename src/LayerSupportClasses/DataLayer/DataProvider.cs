@@ -1004,7 +1004,6 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             var resultWrapper = new ValueWrapper<DataObjectCollection<TENTITY>?>(null);
             try
             {
-                DataObjectCollection<TENTITY>? result = null;
                 Exception? exception = null;
                 try
                 {
@@ -1014,11 +1013,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 
                     if (collection == null)
                     {
-                        var getCollectionResult = await DoGetCollectionAsync(
+                        resultWrapper.Value = await DoGetCollectionAsync(
                          filterExpressionWrapper.Value, filterPredicateWrapper.Value, filterArgumentsWrapper.Value, orderByPredicateWrapper.Value
                          , pageNumberWrapper.Value, pageSizeWrapper.Value, includes, context, parameters);
-
-                        resultWrapper.Value = getCollectionResult;
                     }
                     else
                     {
@@ -1041,9 +1038,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                         resultWrapper.Value.TakePage(pageNumber, pageSize);
 
 
-                    result = resultWrapper.Value;
-
-                    return result;
+                    return resultWrapper.Value;
                 }
                 catch (Exception e)
                 {
@@ -1124,8 +1119,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 
             var securityFilterExpressionWrapper = new ValueWrapper<LambdaExpression?>(securityFilterExpression);
 
-            List<DatasetNotifyee> dataSetNotifyees = null;
-            var dataSetNotifyeesWrapper = new ValueWrapper<List<DatasetNotifyee>>(dataSetNotifyees);
+            var dataSetNotifyeesWrapper = new ValueWrapper<List<DatasetNotifyee>>(null);
             Exception? exception = null;
             try
             {
