@@ -16,8 +16,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer.DataProviders
             if (match.Success)
             {
                 matchType = MatchType.Equals;
-                var value = match.Groups[1].Value;
-                return value;
+                return match.Groups[1].Value;
             }
             else
             {
@@ -26,8 +25,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer.DataProviders
                 if (match.Success)
                 {
                     matchType = MatchType.Contains;
-                    var value = match.Groups[2].Value;
-                    return value;
+                    return match.Groups[2].Value;
                 }
                 else
                 {
@@ -36,8 +34,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer.DataProviders
                     if (match.Success)
                     {
                         matchType = MatchType.StartWith;
-                        var value = match.Groups[2].Value;
-                        return value;
+                        return match.Groups[2].Value;
                     }
                     else
                     {
