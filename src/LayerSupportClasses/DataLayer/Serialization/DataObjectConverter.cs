@@ -32,8 +32,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer.Serialization
 
             var objectFactory = _serviceProviderContainer.ServiceProvider.GetRequiredService(factoryType);
 
-            dynamic df = ((dynamic)objectFactory).CreateDataObject();
-            return (IDataObject)df;
+            return (IDataObject)((dynamic)objectFactory).CreateDataObject();
         }
     }
 
@@ -53,9 +52,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer.Serialization
 
         public override IObjectsDataSet Create(Type objectType)
         {
-            var df = _serviceProviderContainer.ServiceProvider.GetRequiredService(objectType) as IObjectsDataSet;
-
-            return df;
+            return _serviceProviderContainer.ServiceProvider.GetRequiredService(objectType) as IObjectsDataSet;
         }
 
     }
