@@ -3,17 +3,15 @@ using QuaraDor.Practices.ORMSupportClasses;
 
 namespace QuaraDor.Practices.LayerSupportClasses.DataLayer;
 
-public interface IDataProvider2 
+/// <summary>
+/// A data provider whatever its entity type (IDataProvider&lt;TENTITY&gt; declares the typed operations).
+/// </summary>
+public interface IDataProvider
 {
-	Task DeleteRawAsync(IDataObject entity, DataProviderDeleteSettings settings);
-}
-
-public interface IDataProvider2<TEntity> : IDataProvider<TEntity>, IDataProvider2
-	where TEntity : IDataObject
-{
-	Task DeleteAsync(TEntity entity, DataProviderDeleteSettings settings);
-	Task<TEntity> GetAsync(TEntity entity, DataProviderGetSettings settings);
-	Task<DataObjectCollection<TEntity>> GetCollectionAsync(DataProviderGetCollectionSettings settings);
-	Task<TEntity> SaveAsync(TEntity entity, DataProviderSaveSettings settings);
-	Task<int> CountAsync(DataProviderCountSettings settings);
+	Task DeleteAsync(
+		IDataObject entity,
+		LambdaExpression securityFilterExpression = null,
+		IObjectsDataSet context = null,
+		Dictionary<string, object> parameters = null,
+		bool skipSecurity = false);
 }
