@@ -42,14 +42,14 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             }
         }
 
-        private void InitDeleteStack(IDataObject obj)
+        private void InitDeleteStack(IDataObject rootObject)
         { 
             if (this.Transaction.Parameters == null) return;
 
             if (this.Transaction.Parameters.ContainsKey(ParameterKeys.DeleteStack))
                 this.Transaction.Parameters.Remove(ParameterKeys.DeleteStack);
 
-            this.DeleteStack.RootObject = obj;
+            this.DeleteStack.RootObject = rootObject;
         }
 
         public DeletePhase Phase
@@ -108,18 +108,18 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             this.Transaction = _transactionProvider.GetTransaction(parameters);
         }
 
-        public async Task DeleteAsync(IDataObject obj, DataProviderDeleteSettings settings, Dictionary<string, object> parameters)
+        public async Task DeleteAsync(IDataObject rootObject, DataProviderDeleteSettings settings, Dictionary<string, object> parameters)
         {
             bool canCommit = !Transaction.IsTransactionInProgress;
             if (!parameters.ContainsKey(ParameterKeys.TransactionCommitLockedOut))
                 parameters.Add(ParameterKeys.TransactionCommitLockedOut, true);
             await this.Transaction.JoinAsync(parameters, "DeleteResolver.Delete");
             
-            InitDeleteStack(obj);
+            InitDeleteStack(rootObject);
 
             try
             {
-                await this.TraverseAsync(obj, settings);
+                await this.TraverseAsync(rootObject, settings);
 
                 Transaction.Parameters.Remove(ParameterKeys.TransactionCommitLockedOut);
 
@@ -166,11 +166,11 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             {
                 this.DeleteStack.Phase = DeletePhase.Deleting;
 
-                foreach (var obj in this.DeleteStack.Resolved)
+                foreach (var entity in this.DeleteStack.Resolved)
                 {
                     try
                     {
-                        await this.DeleteAsync(obj, settings);
+                        await this.DeleteAsync(entity, settings);
                     }
                     catch(ResourceNotFoundException)
                     {
@@ -189,13 +189,13 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             this.DeleteStack.Trace("-------------------------------------------------------------------------------------------------------------------");
         }
 
-        private async Task DeleteAsync(IDataObject obj, DataProviderDeleteSettings settings)
+        private async Task DeleteAsync(IDataObject entity, DataProviderDeleteSettings settings)
         {
-            dynamic dataProvider = _entityDataProvider.GetDataProviderForEntity(obj) as IDataProvider2;
+            dynamic dataProvider = _entityDataProvider.GetDataProviderForEntity(entity) as IDataProvider2;
 
             if (dataProvider != null)
             {
-                await dataProvider.DeleteAsync(obj, settings);
+                await dataProvider.DeleteAsync(entity, settings);
             }
         }
     }
