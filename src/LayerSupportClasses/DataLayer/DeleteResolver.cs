@@ -29,27 +29,27 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             get 
             {
                 if (this.Transaction.Parameters == null) return null;
-                var deleteHandler = this.Transaction.Parameters.ContainsKey("DeleteHandler.DeleteStack") ? 
-                    this.Transaction.Parameters["DeleteHandler.DeleteStack"] as DeleteStack : null;
+                var deleteStack = this.Transaction.Parameters.ContainsKey(ParameterKeys.DeleteStack) ? 
+                    this.Transaction.Parameters[ParameterKeys.DeleteStack] as DeleteStack : null;
 
-                if (deleteHandler == null)
+                if (deleteStack == null)
                 {
-                    deleteHandler = _httpContextAccessor.HttpContext.RequestServices.GetService<DeleteStack>();
-                    this.Transaction.Parameters.Add("DeleteHandler.DeleteStack", deleteHandler);
+                    deleteStack = _httpContextAccessor.HttpContext.RequestServices.GetService<DeleteStack>();
+                    this.Transaction.Parameters.Add(ParameterKeys.DeleteStack, deleteStack);
                 }
                 
-                return deleteHandler;
+                return deleteStack;
             }
         }
 
-        private void InitDeleteStack(IDataObject obj)
+        private void InitDeleteStack(IDataObject rootObject)
         { 
             if (this.Transaction.Parameters == null) return;
 
-            if (this.Transaction.Parameters.ContainsKey("DeleteHandler.DeleteStack"))
-                this.Transaction.Parameters.Remove("DeleteHandler.DeleteStack");
+            if (this.Transaction.Parameters.ContainsKey(ParameterKeys.DeleteStack))
+                this.Transaction.Parameters.Remove(ParameterKeys.DeleteStack);
 
-            this.DeleteStack.RootObject = obj;
+            this.DeleteStack.RootObject = rootObject;
         }
 
         public DeletePhase Phase
@@ -66,8 +66,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             {
                 return 
                     this.Transaction.Parameters != null &&
-                    this.Transaction.Parameters.ContainsKey("DeleteHandler.DeleteStack") &&
-                    !(this.Transaction.Parameters["DeleteHandler.DeleteStack"] as DeleteStack).Phase.Equals(DeletePhase.Complete); 
+                    this.Transaction.Parameters.ContainsKey(ParameterKeys.DeleteStack) &&
+                    !(this.Transaction.Parameters[ParameterKeys.DeleteStack] as DeleteStack).Phase.Equals(DeletePhase.Complete); 
             } 
         }
 
@@ -98,8 +98,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             {
                 return
                     this.Transaction != null &&
-                    this.Transaction.Parameters.ContainsKey("DeleteHandler.DryDelete") &&
-                    (bool)this.Transaction.Parameters["DeleteHandler.DryDelete"];
+                    this.Transaction.Parameters.ContainsKey(ParameterKeys.DryDelete) &&
+                    (bool)this.Transaction.Parameters[ParameterKeys.DryDelete];
             }
         }
         
@@ -108,20 +108,20 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             this.Transaction = _transactionProvider.GetTransaction(parameters);
         }
 
-        public async Task DeleteAsync(IDataObject obj, DataProviderDeleteSettings settings, Dictionary<string, object> parameters)
+        public async Task DeleteAsync(IDataObject rootObject, DataProviderDeleteSettings settings, Dictionary<string, object> parameters)
         {
             bool canCommit = !Transaction.IsTransactionInProgress;
-            if (!parameters.ContainsKey("TransactionCommitLockedOut"))
-                parameters.Add("TransactionCommitLockedOut", true);
+            if (!parameters.ContainsKey(ParameterKeys.TransactionCommitLockedOut))
+                parameters.Add(ParameterKeys.TransactionCommitLockedOut, true);
             await this.Transaction.JoinAsync(parameters, "DeleteResolver.Delete");
             
-            InitDeleteStack(obj);
+            InitDeleteStack(rootObject);
 
             try
             {
-                await this.TraverseAsync(obj, settings);
+                await this.TraverseAsync(rootObject, settings);
 
-                Transaction.Parameters.Remove("TransactionCommitLockedOut");
+                Transaction.Parameters.Remove(ParameterKeys.TransactionCommitLockedOut);
 
                 if (canCommit)
                 {
@@ -166,18 +166,18 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             {
                 this.DeleteStack.Phase = DeletePhase.Deleting;
 
-                foreach (var obj in this.DeleteStack.Resolved)
+                foreach (var entity in this.DeleteStack.Resolved)
                 {
                     try
                     {
-                        await this.DeleteAsync(obj, settings);
+                        await this.DeleteAsync(entity, settings);
                     }
                     catch(ResourceNotFoundException)
                     {
                     }
                     catch
                     {
-                        Transaction.Parameters.Remove("TransactionCommitLockedOut");
+                        Transaction.Parameters.Remove(ParameterKeys.TransactionCommitLockedOut);
                         throw;
                     }
                 }
@@ -189,13 +189,13 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             this.DeleteStack.Trace("-------------------------------------------------------------------------------------------------------------------");
         }
 
-        private async Task DeleteAsync(IDataObject obj, DataProviderDeleteSettings settings)
+        private async Task DeleteAsync(IDataObject entity, DataProviderDeleteSettings settings)
         {
-            dynamic dataProvider = _entityDataProvider.GetDataProviderForEntity(obj) as IDataProvider2;
+            dynamic dataProvider = _entityDataProvider.GetDataProviderForEntity(entity) as IDataProvider2;
 
             if (dataProvider != null)
             {
-                await dataProvider.DeleteAsync(obj, settings);
+                await dataProvider.DeleteAsync(entity, settings);
             }
         }
     }

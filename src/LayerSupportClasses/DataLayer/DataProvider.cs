@@ -420,10 +420,10 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     if (eventArgs.Result != resultWrapper.Value)
                     {
                         // We reset the results in the wrappers
-                        IEnumerable<IDataObject> iter = (IEnumerable<IDataObject>)eventArgs.Result;
+                        IEnumerable<IDataObject> entities = (IEnumerable<IDataObject>)eventArgs.Result;
                         DataObjectCollection<TENTITY> result = new DataObjectCollection<TENTITY>();
-                        result.ObjectsDataSet = iter.FirstOrDefault() == null ? _serviceProvider.GetRequiredService<IObjectsDataSet>() : iter.First().ObjectsDataSet;
-                        result.AddRange(iter.Select(x => (TENTITY)x));
+                        result.ObjectsDataSet = entities.FirstOrDefault() == null ? _serviceProvider.GetRequiredService<IObjectsDataSet>() : entities.First().ObjectsDataSet;
+                        result.AddRange(entities.Select(x => (TENTITY)x));
 
                         resultWrapper.Value = result;
                     }
@@ -590,9 +590,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             if (dataSetNotifyees != null)
             {
 
-                foreach (var o in dataSetNotifyees)
+                foreach (var notifyee in dataSetNotifyees)
                 {
-                    var unsaved = o.Entity;
+                    var unsaved = notifyee.Entity;
                     OnAfterSaveDataSetEventArgs args = new OnAfterSaveDataSetEventArgs()
                     {
                         IsMainEntity = object.ReferenceEquals(unsaved, entity),
@@ -605,9 +605,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                         SkipSecurity = skipSecurity
                     };
 
-                    if ((((dynamic)o.DataProviderToNotify).OnAfterSaveDataSet != null))
+                    if ((((dynamic)notifyee.DataProviderToNotify).OnAfterSaveDataSet != null))
                     {
-                        var extensions = ((dynamic)o.DataProviderToNotify).OnAfterSaveDataSet.GetInvocationList();
+                        var extensions = ((dynamic)notifyee.DataProviderToNotify).OnAfterSaveDataSet.GetInvocationList();
                         int i = extensions.Length - 1;
                         while (i >= 0)
                         {
@@ -763,11 +763,11 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                 {
                     var extensionInterfaceType = typeof(IDataProviderExtension<>).MakeGenericType(baseFromChild);
                     var dataProviderType = typeof(IDataProvider<>).MakeGenericType(baseFromChild);
-                    var iterator = _serviceProvider.GetServices(extensionInterfaceType);
-                    foreach (var instance in iterator)
+                    var extensions = _serviceProvider.GetServices(extensionInterfaceType);
+                    foreach (var instance in extensions)
                     {
-                        var dpInstance = (IDataProviderExtension)(instance);
-                        dpInstance.Init((IDataProvider)this);
+                        var extension = (IDataProviderExtension)instance;
+                        extension.Init(this);
                     }
                 }
                 _isInitialized = true;
@@ -827,7 +827,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             {
                 await AuditBeginDataWriteAsync(parameters);
 
-                bool isTransactionStarted = false;
+                bool hasLeftTransaction = false;
                 IDataProviderTransaction transaction = this.EnsureTransaction(parameters);
                 TransactionParticipant transactionParticipant = transaction != null ? new TransactionParticipant
                 {
@@ -851,7 +851,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     }
                     catch (Exception e)
                     {
-                        isTransactionStarted = true;
+                        hasLeftTransaction = true;
 
                         try
                         {
@@ -868,7 +868,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                 }
                 finally
                 {
-                    if (!isTransactionStarted) await transaction.LeaveAsync(null, transactionParticipant);
+                    if (!hasLeftTransaction) await transaction.LeaveAsync(null, transactionParticipant);
                     await AuditEndDataWriteAsync(parameters);
                 }
             }
@@ -1004,7 +1004,6 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
             var resultWrapper = new ValueWrapper<DataObjectCollection<TENTITY>?>(null);
             try
             {
-                DataObjectCollection<TENTITY>? result = null;
                 Exception? exception = null;
                 try
                 {
@@ -1014,11 +1013,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 
                     if (collection == null)
                     {
-                        var getCollectionResult = await DoGetCollectionAsync(
+                        resultWrapper.Value = await DoGetCollectionAsync(
                          filterExpressionWrapper.Value, filterPredicateWrapper.Value, filterArgumentsWrapper.Value, orderByPredicateWrapper.Value
                          , pageNumberWrapper.Value, pageSizeWrapper.Value, includes, context, parameters);
-
-                        resultWrapper.Value = getCollectionResult;
                     }
                     else
                     {
@@ -1037,13 +1034,11 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 
                     // Apply the latePaging if required
                     // Doing pagining binds the objects to the objectsdataset passed as context, and can jeopardize the operation if there are pending changes in the context object! (we saw this for Save)
-                    if (pageNumber != 0 && pageSize > 0 && ParameterKeys.IsOptionEnabled(parameters, "DataProvider.GetCollection.LatePaging"))
+                    if (pageNumber != 0 && pageSize > 0 && ParameterKeys.IsOptionEnabled(parameters, ParameterKeys.DataProviderGetCollectionLatePaging))
                         resultWrapper.Value.TakePage(pageNumber, pageSize);
 
 
-                    result = resultWrapper.Value;
-
-                    return result;
+                    return resultWrapper.Value;
                 }
                 catch (Exception e)
                 {
@@ -1124,8 +1119,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 
             var securityFilterExpressionWrapper = new ValueWrapper<LambdaExpression?>(securityFilterExpression);
 
-            List<DatasetNotifyee> dataSetNotifyees = null;
-            var dataSetNotifyeesWrapper = new ValueWrapper<List<DatasetNotifyee>>(dataSetNotifyees);
+            var dataSetNotifyeesWrapper = new ValueWrapper<List<DatasetNotifyee>>(null);
             Exception? exception = null;
             try
             {
@@ -1137,20 +1131,20 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     result = await FireOnBeforeSaveAsync(entity, securityFilterExpressionWrapper, includes, context, parameters, skipSecurity, dataSetNotifyeesWrapper);
                     if (result == null)
                     {
-                        if (parameters.ContainsKey("DataMappers.Deep"))
-                            parameters["DataMappers.Deep"] = deepMapping;
+                        if (parameters.ContainsKey(ParameterKeys.DeepDataMapping))
+                            parameters[ParameterKeys.DeepDataMapping] = deepMapping;
                         else
-                            parameters.Add("DataMappers.Deep", deepMapping);
+                            parameters.Add(ParameterKeys.DeepDataMapping, deepMapping);
 
                         if (skipSecurity)
-                            ParameterKeys.EnsureParameter(parameters, "ORM.Refetch.SkipSecurity", true);
+                            ParameterKeys.EnsureParameter(parameters, ParameterKeys.ORMSaveRefetchSkipSecurity, true);
 
                         result = await DoSaveAsync(entity, securityFilterExpressionWrapper.Value, includes, context, parameters);
 
-                        parameters.Remove("DataMappers.Deep");
+                        parameters.Remove(ParameterKeys.DeepDataMapping);
 
                         if (skipSecurity)
-                            parameters.Remove("ORM.Refetch.SkipSecurity");
+                            parameters.Remove(ParameterKeys.ORMSaveRefetchSkipSecurity);
                     }
 
                     if (includes != null && includes.Any() && result != null)
