@@ -40,7 +40,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.CsvI
             }
 
             int pos = 0;
-            int rows = 1;
+            int column = 1;
 
             while (pos < line.Length)
             {
@@ -84,8 +84,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.CsvI
                     
                     value = line.Substring(start, pos - start);
                 }
-                row[rows] = value;
-                rows++;
+                row[column] = value;
+                column++;
                 while (pos < line.Length && line[pos] != RowSeparator)
                 {
                     pos++;
