@@ -133,136 +133,136 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
             }
         }
 
-        public bool WriteCell(int x, int y, object data, bool isbold = false)
+        public bool WriteCell(int row, int column, object data, bool isbold = false)
         {
             if (data != null)
             {
                 if (data is string)
                 {
-                    _worksheet.Cell(x, y).SetValue(data as string);
+                    _worksheet.Cell(row, column).SetValue(data as string);
                 }
                 else if (data is bool)
                 {
-                    _worksheet.Cell(x, y).SetValue((bool)data);
+                    _worksheet.Cell(row, column).SetValue((bool)data);
                 }
                 else if (data is System.Guid)
                 {
-                    _worksheet.Cell(x, y).SetValue(data.ToString());
+                    _worksheet.Cell(row, column).SetValue(data.ToString());
                 }
                 else if (data is System.DateTime)
                 {
-                    _worksheet.Cell(x, y).SetValue((System.DateTime)data);
+                    _worksheet.Cell(row, column).SetValue((System.DateTime)data);
                 }
                 else if (data is System.TimeSpan)
                 {
-                    _worksheet.Cell(x, y).SetValue((System.TimeSpan)data);
+                    _worksheet.Cell(row, column).SetValue((System.TimeSpan)data);
                 }
                 else if (data is sbyte)
                 {
-                    _worksheet.Cell(x, y).SetValue((sbyte)data);
+                    _worksheet.Cell(row, column).SetValue((sbyte)data);
                 }
                 else if (data is byte)
                 {
-                    _worksheet.Cell(x, y).SetValue((byte)data);
+                    _worksheet.Cell(row, column).SetValue((byte)data);
                 }
                 else if (data is short)
                 {
-                    _worksheet.Cell(x, y).SetValue((short)data);
+                    _worksheet.Cell(row, column).SetValue((short)data);
                 }
                 else if (data is ushort)
                 {
-                    _worksheet.Cell(x, y).SetValue((ushort)data);
+                    _worksheet.Cell(row, column).SetValue((ushort)data);
                 }
                 else if (data is int)
                 {
-                    _worksheet.Cell(x, y).SetValue((int)data);
+                    _worksheet.Cell(row, column).SetValue((int)data);
                 }
                 else if (data is uint)
                 {
-                    _worksheet.Cell(x, y).SetValue((uint)data);
+                    _worksheet.Cell(row, column).SetValue((uint)data);
                 }
                 else if (data is long)
                 {
-                    _worksheet.Cell(x, y).SetValue((long)data);
+                    _worksheet.Cell(row, column).SetValue((long)data);
                 }
                 else if (data is ulong)
                 {
-                    _worksheet.Cell(x, y).SetValue((ulong)data);
+                    _worksheet.Cell(row, column).SetValue((ulong)data);
                 }
                 else if (data is float)
                 {
-                    _worksheet.Cell(x, y).SetValue((float)data);
+                    _worksheet.Cell(row, column).SetValue((float)data);
                 }
                 else if (data is double)
                 {
-                    _worksheet.Cell(x, y).SetValue((double)data);
+                    _worksheet.Cell(row, column).SetValue((double)data);
                 }
                 else if (data is decimal)
                 {
-                    _worksheet.Cell(x, y).SetValue((decimal)data);
+                    _worksheet.Cell(row, column).SetValue((decimal)data);
                 }
                 else if (data is sbyte?)
                 {
-                    _worksheet.Cell(x, y).SetValue((sbyte?)data);
+                    _worksheet.Cell(row, column).SetValue((sbyte?)data);
                 }
                 else if (data is byte?)
                 {
-                    _worksheet.Cell(x, y).SetValue((byte?)data);
+                    _worksheet.Cell(row, column).SetValue((byte?)data);
                 }
                 else if (data is short?)
                 {
-                    _worksheet.Cell(x, y).SetValue((short?)data);
+                    _worksheet.Cell(row, column).SetValue((short?)data);
                 }
                 else if (data is ushort?)
                 {
-                    _worksheet.Cell(x, y).SetValue((ushort?)data);
+                    _worksheet.Cell(row, column).SetValue((ushort?)data);
                 }
                 else if (data is int?)
                 {
-                    _worksheet.Cell(x, y).SetValue((int?)data);
+                    _worksheet.Cell(row, column).SetValue((int?)data);
                 }
                 else if (data is uint?)
                 {
-                    _worksheet.Cell(x, y).SetValue((uint?)data);
+                    _worksheet.Cell(row, column).SetValue((uint?)data);
                 }
                 else if (data is long?)
                 {
-                    _worksheet.Cell(x, y).SetValue((long?)data);
+                    _worksheet.Cell(row, column).SetValue((long?)data);
                 }
                 else if (data is ulong?)
                 {
-                    _worksheet.Cell(x, y).SetValue((ulong?)data);
+                    _worksheet.Cell(row, column).SetValue((ulong?)data);
                 }
                 else if (data is float?)
                 {
-                    _worksheet.Cell(x, y).SetValue((float?)data);
+                    _worksheet.Cell(row, column).SetValue((float?)data);
                 }
                 else if (data is double?)
                 {
-                    _worksheet.Cell(x, y).SetValue((double?)data);
+                    _worksheet.Cell(row, column).SetValue((double?)data);
                 }
                 else if (data is decimal?)
                 {
-                    _worksheet.Cell(x, y).SetValue((decimal?)data);
+                    _worksheet.Cell(row, column).SetValue((decimal?)data);
                 }
                 else if (data is System.DateTime?)
                 {
-                    _worksheet.Cell(x, y).SetValue((System.DateTime?)data);
+                    _worksheet.Cell(row, column).SetValue((System.DateTime?)data);
                 }
 
                 else if (data is System.Guid?)
                 {
-                    _worksheet.Cell(x, y).SetValue(data == null ? "" : data.ToString());
+                    _worksheet.Cell(row, column).SetValue(data == null ? "" : data.ToString());
                 }
                 else if (data is System.TimeSpan?)
                 {
-                    _worksheet.Cell(x, y).SetValue((System.TimeSpan?)data);
+                    _worksheet.Cell(row, column).SetValue((System.TimeSpan?)data);
                 }
                 else
                 {
                     throw new Practices.ExceptionHandling.GOServerException($"Unsupported cell type {data.GetType()}");
                 }
-                _worksheet.Cell(x, y).Style.Font.Bold = isbold;
+                _worksheet.Cell(row, column).Style.Font.Bold = isbold;
             }
             return data != null;
         }
