@@ -48,10 +48,10 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
         {
             if (!stream.CanSeek)
             {
-                MemoryStream stream2 = new MemoryStream();
-                stream.CopyTo(stream2);
-                stream2.Position = 0;
-                stream = stream2;
+                MemoryStream seekableStream = new MemoryStream();
+                stream.CopyTo(seekableStream);
+                seekableStream.Position = 0;
+                stream = seekableStream;
             }
 
             string usablefileName = fileName;
@@ -186,16 +186,16 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
 
         public DataRow AutoCreateRowTemplate(int row)
         {
-            DataRow ret = new DataRow();
+            DataRow rowTemplate = new DataRow();
             for (int i = 1; i <= ColumnCount; i++)
             {
                 string value = GetCellStringValue(row, i, false);
                 if (!string.IsNullOrEmpty(value))
                 {
-                    ret.AddColumn(i, value);
+                    rowTemplate.AddColumn(i, value);
                 }
             }
-            return ret;
+            return rowTemplate;
         }
 
         public string GetCellStringValue(int row, int col, bool ignoreFormulae = false)
