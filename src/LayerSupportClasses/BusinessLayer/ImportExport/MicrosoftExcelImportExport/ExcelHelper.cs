@@ -16,9 +16,9 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
             {
                 File.Delete(convertedFilePath);
             }
-            string excelPath = (ConfigurationManager.AppSettings[$"ExcelCnvPath"] == null) ? "C:\\Program Files (x86)\\Microsoft Office\\Office12" : ConfigurationManager.AppSettings[$"ExcelCnvPath"];
+            string excelPath = (ConfigurationManager.AppSettings["ExcelCnvPath"] == null) ? "C:\\Program Files (x86)\\Microsoft Office\\Office12" : ConfigurationManager.AppSettings["ExcelCnvPath"];
 
-            int exportExcelTimeOut = (ConfigurationManager.AppSettings[$"ImportExcelTimeOut"] != null) ? int.Parse(ConfigurationManager.AppSettings[$"ImportExcelTimeOut"]) : 10000;
+            int exportExcelTimeOut = (ConfigurationManager.AppSettings["ImportExcelTimeOut"] != null) ? int.Parse(ConfigurationManager.AppSettings["ImportExcelTimeOut"]) : 10000;
 
             ProcessStartInfo myProcessStartInfo = new ProcessStartInfo();
             myProcessStartInfo.FileName = Path.Combine(excelPath, "excelcnv.exe");
