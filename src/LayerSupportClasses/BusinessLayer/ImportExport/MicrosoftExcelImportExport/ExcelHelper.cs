@@ -18,7 +18,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
             }
             string excelPath = (ConfigurationManager.AppSettings["ExcelCnvPath"] == null) ? "C:\\Program Files (x86)\\Microsoft Office\\Office12" : ConfigurationManager.AppSettings["ExcelCnvPath"];
 
-            int exportExcelTimeOut = (ConfigurationManager.AppSettings["ImportExcelTimeOut"] != null) ? int.Parse(ConfigurationManager.AppSettings["ImportExcelTimeOut"]) : 10000;
+            int importExcelTimeOut = (ConfigurationManager.AppSettings["ImportExcelTimeOut"] != null) ? int.Parse(ConfigurationManager.AppSettings["ImportExcelTimeOut"]) : 10000;
 
             ProcessStartInfo myProcessStartInfo = new ProcessStartInfo();
             myProcessStartInfo.FileName = Path.Combine(excelPath, "excelcnv.exe");
@@ -32,7 +32,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
             using Process myProcess = new Process();
             myProcess.StartInfo = myProcessStartInfo;
             myProcess.Start();
-            myProcess.WaitForExit(exportExcelTimeOut);
+            myProcess.WaitForExit(importExcelTimeOut);
 
             if (myProcess.HasExited && myProcess.ExitCode != 0)
                 throw new ApplicationException("Error while converting xls file to xlsx");
@@ -41,13 +41,13 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.Micr
             {
                 myProcess.Kill();
                 myProcess.Start();
-                myProcess.WaitForExit(exportExcelTimeOut);
+                myProcess.WaitForExit(importExcelTimeOut);
                 if (myProcess.HasExited && myProcess.ExitCode != 0)
                     throw new ApplicationException("Error while converting xls file to xlsx");
                 if (!myProcess.HasExited)
                 {
                     myProcess.Kill();
-                    throw new ApplicationException("The converting process didn't respond in " + exportExcelTimeOut + " ms. You can increase the Timeout by setting the value ImportExcelTimeOut");
+                    throw new ApplicationException("The converting process didn't respond in " + importExcelTimeOut + " ms. You can increase the Timeout by setting the value ImportExcelTimeOut");
                 }
             }
             return convertedFilePath;
