@@ -5,7 +5,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.DocumentBuilder
     public class DocumentParameters : Dictionary<string, string>
     {
         private const string PREFIX = "{";
-        private const string SUFIX = "}";
+        private const string SUFFIX = "}";
 
         public DocumentParameters WithParam(string key, string value)
         {
@@ -33,7 +33,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.DocumentBuilder
 
         private static string BuildKey(string key)
         {
-            return PREFIX + key + SUFIX;
+            return PREFIX + key + SUFFIX;
         }
     }
 }
