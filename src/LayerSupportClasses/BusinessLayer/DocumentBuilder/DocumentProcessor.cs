@@ -179,7 +179,7 @@ public class DocumentProcessor : IDocumentProcessor
 							combinedText += runs[j].InnerText;
 							if (combinedText.Substring(startIndexInRun).StartsWith(originalPattern))
 							{
-								// Combine the run2 content into run and delete run2
+								// Put the replacement into run i and take the rest of the pattern out of the runs after it
 								ReplaceTextAcrossRuns(runs, i, j, originalPattern, replacement);
 								i = j - 1; // Go on from the run where the pattern ended
 								patternMatched = true;
