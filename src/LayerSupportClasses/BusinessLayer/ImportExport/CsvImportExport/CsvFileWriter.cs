@@ -39,7 +39,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.BusinessLayer.ImportExport.CsvI
                     currentIndex++;
                 }
 
-                // The "CsvSeparator" character (e.g. ','), a quote
+                // The RowSeparator character (e.g. ','), a quote
                 // or a line break within a column value must be
                 // wrapped with quotes.
                 object cell = val.Value ?? "";
