@@ -1,3 +1,4 @@
+using QuaraDor.Practices.LayerSupportClasses.DataLayer;
 using QuaraDor.Practices.LayerSupportClasses.Features.Threading;
 using QuaraDor.Practices.Settings;
 using Microsoft.Extensions.Configuration;
@@ -65,8 +66,8 @@ public abstract class BaseService
 
     protected int GetRequestTimeout(Dictionary<string, object> parameters)
     {
-        if (parameters != null && parameters.ContainsKey("SDK.WebRequestTimeout"))
-            return (int)parameters["SDK.WebRequestTimeout"];
+        if (parameters != null && parameters.ContainsKey(ParameterKeys.WebRequestTimeout))
+            return (int)parameters[ParameterKeys.WebRequestTimeout];
         if (_configuration[WebRequestTimeout] != null)
             return Convert.ToInt32(_configuration[WebRequestTimeout]);
         return 60000;
@@ -74,8 +75,8 @@ public abstract class BaseService
 
     protected bool GetIncludeDirtyObjectsOnlyOption(Dictionary<string, object> parameters)
     {
-        if (parameters != null && parameters.ContainsKey("SDK.Save.IncludeDirtyObjectsOnly"))
-            return (bool)parameters["SDK.Save.IncludeDirtyObjectsOnly"];
+        if (parameters != null && parameters.ContainsKey(ParameterKeys.SDKSaveIncludeDirtyObjectsOnly))
+            return (bool)parameters[ParameterKeys.SDKSaveIncludeDirtyObjectsOnly];
         return true;  //default to true
     }
 

@@ -521,7 +521,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 			try {
 				await _dataProviderTransaction.JoinAsync("Delete.DryRun");
 
-				_dataProviderTransaction.Parameters.Add("DeleteHandler.DryDelete", true);
+				_dataProviderTransaction.Parameters.Add(ParameterKeys.DryDelete, true);
 				dynamic theProvider = provider;
 				await theProvider.DeleteAsync(instance, parameters: _dataProviderTransaction.Parameters);
 			}
@@ -530,8 +530,8 @@ namespace QuaraDor.Practices.LayerSupportClasses.ServiceLayer
 				throw;
 			}
 
-			var deleteStack = _dataProviderTransaction.Parameters.ContainsKey("DeleteHandler.DeleteStack") ?
-						_dataProviderTransaction.Parameters["DeleteHandler.DeleteStack"] as DeleteStack
+			var deleteStack = _dataProviderTransaction.Parameters.ContainsKey(ParameterKeys.DeleteStack) ?
+						_dataProviderTransaction.Parameters[ParameterKeys.DeleteStack] as DeleteStack
 						: null;
 
 			if (deleteStack != null) {
