@@ -315,13 +315,13 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
                     return;
                 }
 
-                int numRemainingTransacionParticipants = (int)Parameters[ParameterKeys.TransactionParticipantCount] - 1;
+                int numRemainingTransactionParticipants = (int)Parameters[ParameterKeys.TransactionParticipantCount] - 1;
 
                 //check if there are participants remaining in transaction
-                if (numRemainingTransacionParticipants > 0)
+                if (numRemainingTransactionParticipants > 0)
                 {
                     //reduce the particpant count 
-                    _Parameters[ParameterKeys.TransactionParticipantCount] = numRemainingTransacionParticipants;
+                    _Parameters[ParameterKeys.TransactionParticipantCount] = numRemainingTransactionParticipants;
 
                     //remove the current participant
                     RemoveParticipant(caller);

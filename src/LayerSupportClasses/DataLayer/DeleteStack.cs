@@ -70,7 +70,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 		/// <summary>
 		/// The number of times the delete operation traverses the object hierarchy of the main delete call
 		/// </summary>
-		public int NumTravserals { get; private set; } = 0;
+		public int NumTraversals { get; private set; } = 0;
 		/// <summary>
 		/// Any blockers discovered
 		/// </summary>
@@ -169,7 +169,7 @@ namespace QuaraDor.Practices.LayerSupportClasses.DataLayer
 		/// <param name="root"></param>
 		public void BeginTraversal(IDataObject root) {
 
-			NumTravserals++;
+			NumTraversals++;
 
 			BlockersDuringCurrentTraversal = new();
 

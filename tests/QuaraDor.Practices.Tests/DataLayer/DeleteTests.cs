@@ -126,6 +126,6 @@ public class DeleteTests
         Assert.Equal(new IDataObject[] { second, third, first, customer }, stack.Resolved);
         Assert.True(stack.HasResolvedAll(new IDataObject[] { customer.Clone(false), first }));
         Assert.Empty(stack.BlockersDuringCurrentTraversal);
-        Assert.Equal(2, stack.NumTravserals);
+        Assert.Equal(2, stack.NumTraversals);
     }
 }
